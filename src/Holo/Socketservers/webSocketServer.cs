@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 
 namespace Holo.Socketservers
 {
+    using Encoding = System.Text.Encoding;
     /// <summary>
     /// Handshake data surfaced to acceptWebSocket.
     /// </summary>
@@ -368,6 +369,42 @@ namespace Holo.Socketservers
 
             Buffer.BlockCopy(Payload, 0, Data, HeaderLength, Payload.Length);
             return Data;
+        }
+    }
+}
+
+namespace Holo.Socketservers
+{
+    /// <summary>
+    /// The web port. Every connection is a WebSocket to the camera that came through a reverse
+    /// proxy; the camera reads the client's address from the proxy headers.
+    /// </summary>
+    public static class webSocketServer
+    {
+        private static Socket socketHandler;
+
+        internal static int Port;
+
+        internal static void Init(string bindIP, int bindPort)
+        {
+            socketHandler = gameSocketServer.listen(bindIP, bindPort, out Port);
+            Out.WriteLine("Web server listening on " + bindIP + ":" + Port + ".", Out.logFlags.ImportantAction);
+            socketHandler.BeginAccept(connectionRequest, null);
+        }
+
+        private static void connectionRequest(IAsyncResult iAr)
+        {
+            try
+            {
+                Socket Connection = socketHandler.EndAccept(iAr);
+                string IP = ((System.Net.IPEndPoint)Connection.RemoteEndPoint).Address.ToString();
+                Mus.musCameraConnection.StartWebSocket(Connection, IP, true);
+            }
+            catch (Exception e)
+            {
+                Out.WriteError("Web server: a connection could not be accepted: " + e.Message);
+            }
+            socketHandler.BeginAccept(connectionRequest, null);
         }
     }
 }

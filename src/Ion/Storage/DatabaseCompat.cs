@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using Holo;
+using Encoding = System.Text.Encoding;
 
 namespace Ion.Storage
 {

@@ -45,7 +45,7 @@ namespace Holo.Socketservers.Mus
         {
             this.Connector = Connector;
             this.remoteIP = remoteIP;
-            if (overWebSocket) webSocket = new webSocketReader(this, maxFrameBodyLength + musCodec.headerSize);
+            if (overWebSocket) webSocket = new webSocketReader(this, maxFrameBodyLength + musCodec.headerLength);
         }
 
         internal static void Start(Socket Connector, string remoteIP, byte[] firstData, int firstCount)
@@ -160,7 +160,7 @@ namespace Holo.Socketservers.Mus
             if (Count <= 0) return true;
 
             int required = Buffered + Count;
-            if (required > maxFrameBodyLength + receiveChunkSize + musCodec.headerSize) return false;
+            if (required > maxFrameBodyLength + receiveChunkSize + musCodec.headerLength) return false;
             if (required > Buffer.Length)
             {
                 int newSize = Buffer.Length * 2;
@@ -197,7 +197,7 @@ namespace Holo.Socketservers.Mus
                 musMessage Message;
                 try
                 {
-                    Message = musCodec.decode(Buffer, offset + musCodec.headerSize, totalLength - musCodec.headerSize);
+                    Message = musCodec.decode(Buffer, offset + musCodec.headerLength, totalLength - musCodec.headerLength);
                 }
                 catch (musFormatException)
                 {
@@ -368,7 +368,7 @@ namespace Holo.Socketservers.Mus
             if (webSocket != null)
             {
                 if (!webSocket.isOpen) return;
-                Data = webSocketReader.frame(webSocketReader.opBinary, Data);
+                Data = webSocketReader.frame(webSocketReader.binaryMessage, Data);
             }
             sendBytes(Data);
         }

@@ -4,6 +4,7 @@ using System.Text;
 
 namespace Holo.Socketservers.Mus
 {
+    using Encoding = System.Text.Encoding;
     /// <summary>
     /// Raised for malformed or unsupported Zalteto frames.
     /// </summary>

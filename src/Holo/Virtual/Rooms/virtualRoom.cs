@@ -1,0 +1,542 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Text;
+using System.Threading;
+using Holo.Managers;
+using Holo.Virtual.Rooms.Games;
+using Holo.Virtual.Rooms.Items;
+using Holo.Virtual.Rooms.Pathfinding;
+using Holo.Virtual.Users;
+using Ion.Storage;
+
+namespace Holo.Virtual.Rooms
+{
+    /// <summary>
+    /// A loaded room: its squares, triggers, items and the units in it. A loop moves the walking
+    /// units one square a step. The room stays loaded while anyone is in it.
+    /// </summary>
+    public class virtualRoom
+    {
+        /// <summary>What stands on a square. Units walk on Open and Rug squares only.</summary>
+        public enum squareState
+        {
+            Open,
+            Blocked,
+            Seat,
+            Rug
+        }
+
+        /// <summary>
+        /// A square that does something to the unit that reaches it, as room_modeltriggers holds
+        /// it: it puts the unit on the goal square facing Rotation, lets it swim there or not, and
+        /// walks it on to the step square (0,0 for none).
+        /// </summary>
+        public class squareTrigger
+        {
+            internal readonly string Object;
+            internal readonly int goalX;
+            internal readonly int goalY;
+            internal readonly int stepX;
+            internal readonly int stepY;
+            internal readonly bool Swim;
+            internal readonly int Rotation;
+
+            public squareTrigger(string Object, int goalX, int goalY, int stepX, int stepY, bool Swim, int Rotation)
+            {
+                this.Object = Object;
+                this.goalX = goalX;
+                this.goalY = goalY;
+                this.stepX = stepX;
+                this.stepY = stepY;
+                this.Swim = Swim;
+                this.Rotation = Rotation;
+            }
+        }
+
+        private const int stepMilliseconds = 500;
+
+        internal readonly int roomID;
+        internal readonly string Name;
+        internal readonly string Owner;
+        internal readonly string Model;
+        internal readonly gameLobby Lobby;
+        internal readonly wobbleSquabble wobbleSquabble;
+
+        private readonly object roomLock = new object();
+        private readonly string Heightmap;
+        private readonly int doorX;
+        private readonly int doorY;
+        private readonly double doorH;
+        private readonly byte doorZ;
+        private readonly bool[,] sqFloor;
+        private readonly byte[,] sqHeight;
+        private readonly squareState[,] sqState;
+        private readonly squareTrigger[,] sqTrigger;
+
+        private readonly Dictionary<int, virtualRoomUser> _Users = new Dictionary<int, virtualRoomUser>();
+        private readonly Dictionary<int, floorItem> floorItems = new Dictionary<int, floorItem>();
+        private readonly Dictionary<int, wallItem> wallItems = new Dictionary<int, wallItem>();
+        private int lastRoomUID;
+        private volatile bool Loaded = true;
+
+        /// <summary>
+        /// Loads a room with its model, triggers and items; null when there is no such room.
+        /// </summary>
+        internal static virtualRoom Load(int roomID)
+        {
+            DataRow Room, Model;
+            DataTable Triggers, Items;
+            using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
+            {
+                dbClient.AddParamWithValue("roomid", roomID);
+                Room = dbClient.getRow("SELECT name,owner,model,bb_lobby FROM rooms WHERE id = @roomid LIMIT 1");
+                if (Room.Table.Columns.Count == 0)
+                    return null;
+                dbClient.AddParamWithValue("model", Room["model"]);
+                Model = dbClient.getRow("SELECT heightmap,door_x,door_y,door_h,door_z FROM room_models WHERE model = @model LIMIT 1");
+                if (Model.Table.Columns.Count == 0)
+                    return null;
+                Triggers = dbClient.getTable("SELECT object,x,y,goalx,goaly,stepx,stepy,swim,rotation FROM room_modeltriggers WHERE model = @model");
+                Items = dbClient.getTable("SELECT id,tid,x,y,z,h,var,wallpos FROM furniture WHERE roomid = @roomid");
+            }
+            return new virtualRoom(roomID, Room, Model, Triggers, Items);
+        }
+
+        private virtualRoom(int roomID, DataRow Room, DataRow Model, DataTable Triggers, DataTable Items)
+        {
+            this.roomID = roomID;
+            Name = Convert.ToString(Room["name"]);
+            Owner = Convert.ToString(Room["owner"]);
+            this.Model = Convert.ToString(Room["model"]);
+            doorX = Convert.ToInt32(Model["door_x"]);
+            doorY = Convert.ToInt32(Model["door_y"]);
+            doorH = Convert.ToDouble(Model["door_h"]);
+            doorZ = Convert.ToByte(Model["door_z"]);
+
+            // Rows of height digits; an x is no square.
+            List<string> Rows = new List<string>();
+            foreach (string Row in Convert.ToString(Model["heightmap"]).Split('\r', '\n'))
+            {
+                if (Row.Length > 0)
+                    Rows.Add(Row);
+            }
+            int sizeX = 0;
+            foreach (string Row in Rows)
+                sizeX = Math.Max(sizeX, Row.Length);
+            sqFloor = new bool[sizeX, Rows.Count];
+            sqHeight = new byte[sizeX, Rows.Count];
+            sqState = new squareState[sizeX, Rows.Count];
+            sqTrigger = new squareTrigger[sizeX, Rows.Count];
+            StringBuilder Map = new StringBuilder();
+            for (int y = 0; y < Rows.Count; y++)
+            {
+                for (int x = 0; x < sizeX; x++)
+                {
+                    char Square = x < Rows[y].Length ? Rows[y][x] : 'x';
+                    if (Square >= '0' && Square <= '9')
+                    {
+                        sqFloor[x, y] = true;
+                        sqHeight[x, y] = (byte)(Square - '0');
+                    }
+                    else
+                        Square = 'x';
+                    Map.Append(Square);
+                }
+                Map.Append(Convert.ToChar(13));
+            }
+            Heightmap = Map.ToString();
+
+            foreach (DataRow Trigger in Triggers.Rows)
+            {
+                int X = Convert.ToInt32(Trigger["x"]), Y = Convert.ToInt32(Trigger["y"]);
+                if (inRoom(X, Y))
+                    sqTrigger[X, Y] = new squareTrigger(Convert.ToString(Trigger["object"]), Convert.ToInt32(Trigger["goalx"]), Convert.ToInt32(Trigger["goaly"]),
+                        Convert.ToInt32(Trigger["stepx"]), Convert.ToInt32(Trigger["stepy"]), Convert.ToInt32(Trigger["swim"]) == 1, Convert.ToInt32(Trigger["rotation"]));
+            }
+
+            foreach (DataRow Item in Items.Rows)
+            {
+                int ID = Convert.ToInt32(Item["id"]);
+                int templateID = Convert.ToInt32(Item["tid"]);
+                if (catalogueManager.getTemplate(templateID).typeID == 2)
+                    wallItems[ID] = new wallItem(ID, templateID, Convert.ToString(Item["wallpos"]), Convert.ToString(Item["var"]));
+                else
+                    floorItems[ID] = new floorItem(ID, templateID, Convert.ToInt32(Item["x"]), Convert.ToInt32(Item["y"]), Convert.ToInt32(Item["z"]), Convert.ToDouble(Item["h"]), Convert.ToString(Item["var"]));
+            }
+            setSquareStates();
+
+            if (Convert.ToInt32(Room["bb_lobby"]) == 1)
+                Lobby = new gameLobby(roomID);
+            wobbleSquabble = wobbleSquabble.Create(this, this.Model, sqTrigger);
+
+            Thread Loop = new Thread(roomLoop);
+            Loop.IsBackground = true;
+            Loop.Name = "Room " + roomID;
+            Loop.Start();
+        }
+
+        private bool inRoom(int X, int Y)
+        {
+            return X >= 0 && Y >= 0 && X < sqState.GetLength(0) && Y < sqState.GetLength(1);
+        }
+
+        /// <summary>
+        /// Squares without floor block; an item blocks the squares it covers unless the catalogue
+        /// says it can be walked over (a rug) or sat on.
+        /// </summary>
+        private void setSquareStates()
+        {
+            for (int x = 0; x < sqState.GetLength(0); x++)
+                for (int y = 0; y < sqState.GetLength(1); y++)
+                    sqState[x, y] = sqFloor[x, y] ? squareState.Open : squareState.Blocked;
+
+            foreach (floorItem Item in floorItems.Values)
+            {
+                catalogueManager.itemTemplate Template = catalogueManager.getTemplate(Item.templateID);
+                // Turned a quarter, the item's length and width swap.
+                bool Turned = Item.Z == 2 || Item.Z == 6;
+                int Length = Math.Max(1, Turned ? Template.Width : Template.Length);
+                int Width = Math.Max(1, Turned ? Template.Length : Template.Width);
+                squareState State = Template.Walkable == 1 ? squareState.Rug : Template.Walkable == 2 ? squareState.Seat : squareState.Blocked;
+                for (int x = Item.X; x < Item.X + Length; x++)
+                    for (int y = Item.Y; y < Item.Y + Width; y++)
+                        if (inRoom(x, y) && sqState[x, y] == squareState.Open)
+                            sqState[x, y] = State;
+            }
+        }
+
+        #region Units
+
+        /// <summary>
+        /// Puts a new unit of the user on the door square, sends the user the room and tells the
+        /// others.
+        /// </summary>
+        internal virtualRoomUser addUser(virtualUser User)
+        {
+            virtualRoomUser roomUser;
+            StringBuilder Units = new StringBuilder("@\\");
+            StringBuilder Statuses = new StringBuilder("@b");
+            StringBuilder Floor;
+            StringBuilder Wall = new StringBuilder("@m");
+            lock (roomLock)
+            {
+                roomUser = new virtualRoomUser(++lastRoomUID, User, doorX, doorY, doorH, doorZ);
+                _Users.Add(roomUser.roomUID, roomUser);
+                Floor = new StringBuilder("@^" + Encoding.encodeVL64(floorItems.Count));
+                foreach (virtualRoomUser Unit in _Users.Values)
+                {
+                    Units.Append(Unit.detailsString);
+                    Statuses.Append(Unit.statusString + Convert.ToChar(13));
+                }
+                foreach (floorItem Item in floorItems.Values)
+                    Floor.Append(Item.ToString());
+                foreach (wallItem Item in wallItems.Values)
+                    Wall.Append(Item.ToString() + Convert.ToChar(13));
+            }
+            User.Room = this;
+            User.roomUser = roomUser;
+
+            User.sendData("@_" + Heightmap);
+            User.sendData(Units.ToString());
+            User.sendData(Floor.ToString());
+            User.sendData(Wall.ToString());
+            User.sendData(Statuses.ToString());
+            sendDataExcept(User, "@\\" + roomUser.detailsString);
+            sendDataExcept(User, "@b" + roomUser.statusString + Convert.ToChar(13));
+            return roomUser;
+        }
+
+        /// <summary>
+        /// Takes the unit out and tells the others. Returns true when the room is empty now.
+        /// </summary>
+        internal bool removeUser(virtualRoomUser roomUser)
+        {
+            bool Empty;
+            lock (roomLock)
+            {
+                if (!_Users.Remove(roomUser.roomUID))
+                    return false;
+                Empty = _Users.Count == 0;
+            }
+            roomUser.User.Room = null;
+            roomUser.User.roomUser = null;
+            sendData("@]" + roomUser.roomUID);
+
+            if (wobbleSquabble != null)
+            {
+                wobbleSquabble.userLeft(roomUser);
+                wobbleSquabble.flush();
+            }
+            return Empty;
+        }
+
+        /// <summary>
+        /// Stops the room once its last user has left.
+        /// </summary>
+        internal void Unload()
+        {
+            Loaded = false;
+            if (wobbleSquabble != null)
+                wobbleSquabble.Stop();
+        }
+
+        internal virtualRoomUser getRoomUser(int roomUID)
+        {
+            lock (roomLock)
+            {
+                virtualRoomUser roomUser;
+                _Users.TryGetValue(roomUID, out roomUser);
+                return roomUser;
+            }
+        }
+
+        private List<virtualRoomUser> usersSnapshot()
+        {
+            lock (roomLock)
+                return new List<virtualRoomUser>(_Users.Values);
+        }
+
+        /// <summary>Whether a unit stands on the square.</summary>
+        internal bool unitOnSquare(int X, int Y)
+        {
+            lock (roomLock)
+            {
+                foreach (virtualRoomUser roomUser in _Users.Values)
+                {
+                    if (roomUser.X == X && roomUser.Y == Y)
+                        return true;
+                }
+                return false;
+            }
+        }
+
+        /// <summary>The trigger of a square, null when it has none or lies outside the room.</summary>
+        internal squareTrigger getTrigger(int X, int Y)
+        {
+            return inRoom(X, Y) ? sqTrigger[X, Y] : null;
+        }
+
+        private double squareHeight(int X, int Y)
+        {
+            return inRoom(X, Y) ? sqHeight[X, Y] : 0;
+        }
+
+        /// <summary>
+        /// Puts the unit on the square at once, stops its walk and sends its status.
+        /// </summary>
+        internal void placeUser(virtualRoomUser roomUser, int X, int Y)
+        {
+            string Status;
+            lock (roomLock)
+            {
+                roomUser.X = X;
+                roomUser.Y = Y;
+                roomUser.H = squareHeight(X, Y);
+                roomUser.goalX = -1;
+                roomUser.goalY = -1;
+                roomUser.statusManager.removeStatus("mv");
+                Status = roomUser.statusString;
+            }
+            sendData("@b" + Status + Convert.ToChar(13));
+        }
+
+        /// <summary>
+        /// Sets the unit's walk goal. Wobble Squabble first decides whether the walk is allowed.
+        /// </summary>
+        internal void walkTo(virtualRoomUser roomUser, int X, int Y)
+        {
+            if (roomUser.walkLock)
+                return;
+            if (wobbleSquabble != null)
+            {
+                bool Allowed = wobbleSquabble.walkTo(roomUser, ref X, ref Y);
+                wobbleSquabble.flush();
+                if (!Allowed)
+                    return;
+            }
+            lock (roomLock)
+            {
+                roomUser.goalX = X;
+                roomUser.goalY = Y;
+            }
+        }
+
+        /// <summary>
+        /// Turns the unit's head towards a square; 10 from Rotation.headRotation leaves it as it is.
+        /// </summary>
+        internal void lookTo(virtualRoomUser roomUser, int X, int Y)
+        {
+            string Status;
+            lock (roomLock)
+            {
+                if (roomUser.goalX != -1)
+                    return;
+                byte Head = Rotation.headRotation(roomUser.Z1, roomUser.X, roomUser.Y, X, Y);
+                if (Head == 10)
+                    return;
+                roomUser.Z2 = Head;
+                Status = roomUser.statusString;
+            }
+            sendData("@b" + Status + Convert.ToChar(13));
+        }
+
+        internal bool wobbleSquabbleJump(virtualRoomUser roomUser, int goalX, int goalY)
+        {
+            if (wobbleSquabble == null)
+                return false;
+            bool Jumped = wobbleSquabble.jumpOff(roomUser, goalX, goalY, usersSnapshot());
+            wobbleSquabble.flush();
+            return Jumped;
+        }
+
+        internal void wobbleSquabbleNext()
+        {
+            if (wobbleSquabble == null)
+                return;
+            wobbleSquabble.nextGame(usersSnapshot());
+            wobbleSquabble.flush();
+        }
+
+        #endregion
+
+        #region Room loop
+
+        private void roomLoop()
+        {
+            while (Loaded)
+            {
+                Thread.Sleep(stepMilliseconds);
+                try
+                {
+                    cycle();
+                }
+                catch (Exception e)
+                {
+                    Out.WriteError("Room " + roomID + ": " + e);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Moves every walking unit one square with Pathfinder, around the squares other units
+        /// hold, and sends the changed statuses in one packet. A moving unit shows the square
+        /// it steps to in its mv status. A goal that can't be reached stops the walk.
+        /// </summary>
+        private void cycle()
+        {
+            StringBuilder Statuses = new StringBuilder();
+            List<virtualRoomUser> Arrived = new List<virtualRoomUser>();
+            lock (roomLock)
+            {
+                bool[,] unitMap = new bool[sqState.GetLength(0), sqState.GetLength(1)];
+                foreach (virtualRoomUser roomUser in _Users.Values)
+                {
+                    if (inRoom(roomUser.X, roomUser.Y))
+                        unitMap[roomUser.X, roomUser.Y] = true;
+                }
+
+                foreach (virtualRoomUser roomUser in _Users.Values)
+                {
+                    // A unit that stepped last time, or stops now, sends its status once more.
+                    bool Changed = roomUser.statusManager.containsStatus("mv");
+                    roomUser.statusManager.removeStatus("mv");
+                    if (roomUser.goalX != -1)
+                    {
+                        if (inRoom(roomUser.X, roomUser.Y))
+                            unitMap[roomUser.X, roomUser.Y] = false;
+                        int[] Next = new Pathfinder(sqState, sqHeight, unitMap).getNext(roomUser.X, roomUser.Y, roomUser.goalX, roomUser.goalY);
+                        if (Next == null)
+                        {
+                            roomUser.goalX = -1;
+                            roomUser.goalY = -1;
+                            Changed = true;
+                        }
+                        else
+                        {
+                            roomUser.Z1 = Rotation.Calculate(roomUser.X, roomUser.Y, Next[0], Next[1]);
+                            roomUser.Z2 = roomUser.Z1;
+                            double nextH = squareHeight(Next[0], Next[1]);
+                            roomUser.statusManager.addStatus("mv", Next[0] + "," + Next[1] + "," + Pets.virtualPet.formatHeight(nextH));
+                            // The status shows the square the unit leaves and the one it steps to.
+                            Statuses.Append(roomUser.statusString + Convert.ToChar(13));
+                            Changed = false;
+
+                            roomUser.X = Next[0];
+                            roomUser.Y = Next[1];
+                            roomUser.H = nextH;
+                            if (roomUser.X == roomUser.goalX && roomUser.Y == roomUser.goalY)
+                            {
+                                roomUser.goalX = -1;
+                                roomUser.goalY = -1;
+                                Arrived.Add(roomUser);
+                            }
+                        }
+                        if (inRoom(roomUser.X, roomUser.Y))
+                            unitMap[roomUser.X, roomUser.Y] = true;
+                    }
+                    if (Changed)
+                        Statuses.Append(roomUser.statusString + Convert.ToChar(13));
+                }
+            }
+
+            if (Statuses.Length > 0)
+                sendData("@b" + Statuses.ToString());
+            foreach (virtualRoomUser roomUser in Arrived)
+                squareReached(roomUser);
+        }
+
+        /// <summary>
+        /// A unit reached the end of its walk: the square's trigger acts. Wobble Squabble takes
+        /// its own squares; a pool trigger puts the unit in or out of the water.
+        /// </summary>
+        private void squareReached(virtualRoomUser roomUser)
+        {
+            squareTrigger Trigger = getTrigger(roomUser.X, roomUser.Y);
+            if (Trigger == null)
+                return;
+
+            if (wobbleSquabble.isGameSquare(Trigger.Object))
+            {
+                if (wobbleSquabble == null)
+                    return;
+                wobbleSquabble.squareReached(roomUser, Trigger, usersSnapshot());
+                wobbleSquabble.flush();
+            }
+            else if (Trigger.Object == "pool")
+            {
+                if (Trigger.Swim)
+                    roomUser.statusManager.addStatus("swim", "");
+                else
+                    roomUser.statusManager.removeStatus("swim");
+                roomUser.Z1 = (byte)Trigger.Rotation;
+                roomUser.Z2 = roomUser.Z1;
+                placeUser(roomUser, Trigger.goalX, Trigger.goalY);
+                if (Trigger.stepX != 0 || Trigger.stepY != 0)
+                    walkTo(roomUser, Trigger.stepX, Trigger.stepY);
+            }
+        }
+
+        #endregion
+
+        #region Sending
+
+        /// <summary>Sends a packet to everyone in the room.</summary>
+        internal void sendData(string Data)
+        {
+            foreach (virtualRoomUser roomUser in usersSnapshot())
+                roomUser.User.sendData(Data);
+        }
+
+        private void sendDataExcept(virtualUser Except, string Data)
+        {
+            foreach (virtualRoomUser roomUser in usersSnapshot())
+            {
+                if (roomUser.User != Except)
+                    roomUser.User.sendData(Data);
+            }
+        }
+
+        #endregion
+    }
+}
