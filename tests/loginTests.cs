@@ -68,7 +68,7 @@ namespace Holo.Tests
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
             {
                 DataRow Row = dbClient.getRow("SELECT id FROM users WHERE id = -1");
-                Assert.Equal(0, Row.Table.Columns.Count);
+                Assert.Empty(Row.Table.Columns);
                 Assert.False(dbClient.findsResult("SELECT id FROM users WHERE id = -1"));
             }
         }

@@ -317,7 +317,7 @@ namespace Holo.Virtual.Rooms
             return inRoom(X, Y) ? sqTrigger[X, Y] : null;
         }
 
-        private double squareHeight(int X, int Y)
+        internal double squareHeight(int X, int Y)
         {
             return inRoom(X, Y) ? sqHeight[X, Y] : 0;
         }
@@ -396,6 +396,111 @@ namespace Holo.Virtual.Rooms
                 return;
             wobbleSquabble.nextGame(usersSnapshot());
             wobbleSquabble.flush();
+        }
+
+        #endregion
+
+        #region Items
+
+        /// <summary>
+        /// Whether the item can stand there: every square it covers is in the room and open.
+        /// </summary>
+        internal bool canPlaceItem(int templateID, int X, int Y, int Rotation)
+        {
+            catalogueManager.itemTemplate Template = catalogueManager.getTemplate(templateID);
+            bool Turned = Rotation == 2 || Rotation == 6;
+            int Length = Math.Max(1, Turned ? Template.Width : Template.Length);
+            int Width = Math.Max(1, Turned ? Template.Length : Template.Width);
+            lock (roomLock)
+            {
+                for (int x = X; x < X + Length; x++)
+                    for (int y = Y; y < Y + Width; y++)
+                        if (!inRoom(x, y) || sqState[x, y] != squareState.Open)
+                            return false;
+                return true;
+            }
+        }
+
+        internal void placeFloorItem(floorItem Item)
+        {
+            lock (roomLock)
+            {
+                floorItems[Item.ID] = Item;
+                setSquareStates();
+            }
+            sendData("A]" + Item.ToString());
+        }
+
+        internal void placeWallItem(wallItem Item)
+        {
+            lock (roomLock)
+                wallItems[Item.ID] = Item;
+            sendData("AS" + Item.ToString());
+        }
+
+        internal floorItem getFloorItem(int itemID)
+        {
+            lock (roomLock)
+            {
+                floorItem Item;
+                floorItems.TryGetValue(itemID, out Item);
+                return Item;
+            }
+        }
+
+        internal wallItem getWallItem(int itemID)
+        {
+            lock (roomLock)
+            {
+                wallItem Item;
+                wallItems.TryGetValue(itemID, out Item);
+                return Item;
+            }
+        }
+
+        /// <summary>
+        /// Takes the item out of the room and tells everyone. False when it isn't in the room.
+        /// </summary>
+        internal bool removeItem(int itemID)
+        {
+            bool Floor, Wall;
+            lock (roomLock)
+            {
+                Floor = floorItems.Remove(itemID);
+                Wall = !Floor && wallItems.Remove(itemID);
+                if (Floor)
+                    setSquareStates();
+            }
+            if (Floor)
+                sendData("A^" + itemID);
+            else if (Wall)
+                sendData("AT" + itemID);
+            return Floor || Wall;
+        }
+
+        /// <summary>
+        /// Stores an item's new var and shows it to everyone in the room.
+        /// </summary>
+        internal void setItemVar(int itemID, string Var)
+        {
+            using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
+            {
+                dbClient.AddParamWithValue("id", itemID);
+                dbClient.AddParamWithValue("var", Var);
+                dbClient.runQuery("UPDATE furniture SET var = @var WHERE id = @id LIMIT 1");
+            }
+            floorItem Floor = getFloorItem(itemID);
+            wallItem Wall = getWallItem(itemID);
+            if (Floor != null)
+            {
+                Floor.Var = Var;
+                sendData("A_" + Floor.ToString());
+            }
+            else if (Wall != null)
+            {
+                Wall.Var = Var;
+                sendData("AU" + Wall.ToString());
+            }
         }
 
         #endregion

@@ -63,6 +63,21 @@ namespace Holo.Virtual.Users
                     case "@H": // hand
                         refreshHand(Reader.readString());
                         break;
+                    case "@P": // buy from the catalogue
+                        purchaseItem(Reader.readString(), Reader.readString());
+                        break;
+                    case "@J": // place a floor item
+                        placeFloorItem(Reader.readVL64(), Reader.readVL64(), Reader.readVL64(), Reader.readVL64());
+                        break;
+                    case "@K": // hang a wall item
+                        placeWallItem(Reader.readVL64(), Reader.readString());
+                        break;
+                    case "@N": // pick an item up
+                        pickUpItem(Reader.readVL64());
+                        break;
+                    case "@O": // delete an item from the hand
+                        deleteItem(Reader.readVL64());
+                        break;
 
                     case "@R": // enter a room
                         enterRoom(Reader.readVL64());
@@ -75,6 +90,33 @@ namespace Holo.Virtual.Users
                         break;
                     case "@Q": // leave the room
                         leaveRoom();
+                        break;
+                    case "DA": // a move on the Wobble Squabble beam
+                        wobbleSquabbleMove(Reader.readString());
+                        break;
+
+                    case "AA": case "AB": case "AC": case "AD": case "AE": case "AF":
+                        messengerPacket(Header, Reader);
+                        break;
+                    case "AG": case "AH":
+                        clubPacket(Header, Reader);
+                        break;
+                    case "AI": case "AJ": case "AK":
+                        moodlightPacket(Header, Reader);
+                        break;
+                    case "AM": case "AN":
+                        petPacket(Header, Reader);
+                        break;
+                    case "BA": case "BB": case "BC": case "BD": case "BE": case "BF": case "BG":
+                    case "BH": case "BI": case "BJ": case "BL": case "BM": case "BN": case "BO":
+                        soundMachinePacket(Header, Reader);
+                        break;
+                    case "CA": case "CB": case "CC": case "CD": case "CE": case "CF": case "CG": case "CH":
+                    case "CI": case "CJ": case "CK": case "CL": case "CM": case "CN": case "CO":
+                        gamePacket(Header, Reader);
+                        break;
+                    case "EA":
+                        staffPacket(Header, Reader);
                         break;
                 }
             }
@@ -139,6 +181,8 @@ namespace Holo.Virtual.Users
             sendCredits();
             sendTickets(Convert.ToInt32(Row["tickets"]));
             sendFilm();
+            clubLogin();
+            messengerLogin();
         }
 
         /// <summary>
@@ -157,8 +201,10 @@ namespace Holo.Virtual.Users
             if (!_isLoggedIn)
                 return;
             _isLoggedIn = false;
+            leaveGames();
             leaveRoom();
             userManager.removeUser(userID, this);
+            messengerLogout();
             Out.WriteLine("User " + _Username + " logged out.", Out.logFlags.ImportantAction);
         }
 

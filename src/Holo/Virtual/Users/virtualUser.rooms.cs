@@ -19,6 +19,7 @@ namespace Holo.Virtual.Users
 
         internal void leaveRoom()
         {
+            leaveGames();
             roomManager.leaveRoom(this);
         }
 
@@ -26,6 +27,12 @@ namespace Holo.Virtual.Users
         {
             if (Room != null && roomUser != null)
                 Room.walkTo(roomUser, X, Y);
+        }
+
+        private void wobbleSquabbleMove(string Letter)
+        {
+            if (Room != null && roomUser != null && Room.wobbleSquabble != null)
+                Room.wobbleSquabble.move(roomUser, Letter);
         }
 
         private void lookTo(int X, int Y)
