@@ -22,7 +22,7 @@ namespace Holo.Tests
 
         private static string status(int Days, int Elapsed, int Prepaid, int Flag)
         {
-            return "club_habbo" + (char)2 + Encoding.encodeVL64(Days) + Encoding.encodeVL64(Elapsed) + Encoding.encodeVL64(Prepaid) + Encoding.encodeVL64(Flag);
+            return clubManager.Product + (char)2 + Encoding.encodeVL64(Days) + Encoding.encodeVL64(Elapsed) + Encoding.encodeVL64(Prepaid) + Encoding.encodeVL64(Flag);
         }
 
         [Fact]
