@@ -98,7 +98,12 @@ namespace Holo.Tests
                 Marco.send("AC", "tom");
                 Assert.Equal("Jullie zijn al vrienden.", Marco.waitFor("BK"));
 
-                // Lisa, offline, has a full list: her request is taken but refused.
+                // Lisa, offline and no club member, has a full list: her request is taken but refused.
+                using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
+                {
+                    dbClient.AddParamWithValue("id", IDs[1]);
+                    dbClient.runQuery("DELETE FROM users_club WHERE userid = @id");
+                }
                 for (int i = 0; i < 200; i++)
                     virtualMessenger.createFriendship(IDs[1], 1000 + i);
                 Assert.True(virtualMessenger.createRequest(IDs[1], IDs[0]));

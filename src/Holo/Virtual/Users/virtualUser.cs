@@ -175,6 +175,7 @@ namespace Holo.Virtual.Users
             _consoleMission = Convert.ToString(Row["consolemission"]);
             _isLoggedIn = true;
             userManager.addUser(userID, this);
+            messengerLogin();
             Out.WriteLine("User " + _Username + " logged in from " + IP + ".", Out.logFlags.ImportantAction);
 
             sendData("@C");
@@ -182,7 +183,6 @@ namespace Holo.Virtual.Users
             sendTickets(Convert.ToInt32(Row["tickets"]));
             sendFilm();
             clubLogin();
-            messengerLogin();
         }
 
         /// <summary>
