@@ -1,0 +1,142 @@
+using Holo.Source.GameConnectionSystem;
+using Ion.Storage;
+using Xunit;
+
+namespace Holo.Tests
+{
+    [Collection("server")]
+    public class battleBallTests
+    {
+        /// <summary>Logged in and in the lobby room (3).</summary>
+        private static testClient inLobby(string Name)
+        {
+            testClient Client = testClient.login(Name, Name + "123");
+            Client.send("@R", 3);
+            Client.waitFor("@_");
+            return Client;
+        }
+
+        /// <summary>The game ID of a Ci packet: after its state.</summary>
+        private static int gameID(string Info)
+        {
+            clientPacketReader Reader = new clientPacketReader("__" + Info);
+            Reader.readVL64();
+            return Reader.readVL64();
+        }
+
+        /// <summary>Gives the user 20 tickets; returns his games played.</summary>
+        private static int twentyTickets(string Name)
+        {
+            using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
+            {
+                dbClient.AddParamWithValue("name", Name);
+                dbClient.runQuery("UPDATE users SET tickets = 20 WHERE name = @name");
+                return dbClient.getInt("SELECT bb_playedgames FROM users WHERE name = @name");
+            }
+        }
+
+        [Fact]
+        public void createJoinStartPlayARoundAndPlayAgain()
+        {
+            int Countdown = Config.Game_Countdown_Seconds, Length = Config.Game_BattleBall_gameLength_Seconds;
+            Config.Game_Countdown_Seconds = 1;
+            Config.Game_BattleBall_gameLength_Seconds = 2;
+            int Played = twentyTickets("marco");
+            twentyTickets("lisa");
+            try
+            {
+                using (testClient Marco = inLobby("marco"))
+                using (testClient Lisa = inLobby("lisa"))
+                {
+                    Marco.send("CD", "Spel", 1, 2, 2, 1, 2);
+                    int ID = gameID(Marco.waitFor("Ci"));
+                    Marco.send("CI");
+                    Assert.Equal(Encoding.encodeVL64(8), Marco.waitFor("Cl"));
+
+                    Lisa.send("CA");
+                    Assert.Contains(Encoding.encodeVL64(ID) + "Spel" + (char)2, Lisa.waitFor("Ch"));
+                    Lisa.send("CB", ID);
+                    Lisa.waitFor("Ci");
+                    Lisa.send("CE", ID, 1);
+                    Assert.Contains("lisa" + (char)2, Marco.waitFor("Ci"));
+
+                    // Into the arena out of the lobby room, still in the game; each round costs two tickets.
+                    Marco.send("CI");
+                    foreach (testClient Client in new[] { Marco, Lisa })
+                    {
+                        Client.waitFor("Cq");
+                        Assert.Equal(Encoding.encodeVL64(18), Client.waitFor("A|"));
+                        Client.send("CJ");
+                        Assert.StartsWith("xxxxxxxxxx" + (char)13, Client.waitFor("@_"));
+                        Client.waitFor("Cs");
+                    }
+
+                    Marco.waitFor("Cw");
+                    Marco.send("CK", 6, 6);
+                    string Results = Lisa.waitFor("Cx");
+                    Assert.DoesNotContain("marco" + (char)2 + Encoding.encodeVL64(0), Results);
+
+                    // The lobby room emptied and loaded again still lists the finished round.
+                    using (testClient Tom = inLobby("tom"))
+                    {
+                        Tom.send("CA");
+                        Assert.Contains("Spel" + (char)2 + "marco" + (char)2, Tom.waitFor("Ch"));
+                    }
+                    Assert.Equal(Played + 1, twentyTickets("marco"));
+
+                    Marco.send("CM");
+                    Lisa.send("CM");
+                    Marco.waitFor("Cy");
+                    Assert.Equal(Encoding.encodeVL64(16), Lisa.waitFor("A|"));
+                }
+            }
+            finally
+            {
+                twentyTickets("marco");
+                twentyTickets("lisa");
+                Config.Game_Countdown_Seconds = Countdown;
+                Config.Game_BattleBall_gameLength_Seconds = Length;
+            }
+        }
+
+        [Fact]
+        public void refusalsAndLeavingTheLobby()
+        {
+            using (testClient Marco = inLobby("marco"))
+            using (testClient Lisa = inLobby("lisa"))
+            using (testClient Tom = inLobby("tom"))
+            {
+                Marco.send("CD", "Niets", 99, 2, 0);
+                Assert.Equal("Deze kaart bestaat niet.", Marco.waitFor("BK"));
+                Marco.send("CD", "Vier", 1, 4, 0);
+                int ID = gameID(Marco.waitFor("Ci"));
+                Marco.send("CD", "Tweede", 1, 2, 0);
+
+                // Four teams of two: the third in team 0 is refused.
+                Tom.send("CB", ID);
+                Tom.waitFor("Ci");
+                Lisa.send("CE", ID, 0);
+                Assert.Contains("lisa" + (char)2, Tom.waitFor("Ci"));
+                Tom.send("CE", ID, 0);
+                Assert.Equal(Encoding.encodeVL64(1), Tom.waitFor("Cl"));
+                Tom.send("CA");
+                Assert.DoesNotContain("Tweede", Tom.waitFor("Ch"));
+
+                // Leaving the lobby room leaves the game, and stops observing it.
+                Lisa.send("@Q");
+                Assert.Equal(Encoding.encodeVL64(ID), Lisa.waitFor("Cm"));
+                Assert.DoesNotContain("lisa" + (char)2, Tom.waitFor("Ci"));
+                Tom.send("@Q");
+                Lisa.send("@R", 3);
+                string marcoID = roomTests.unitID(Lisa.waitFor("@\\"), "marco");
+
+                // The owner logging out removes his waiting game.
+                Marco.Dispose();
+                Lisa.waitFor("@]" + marcoID);
+                Lisa.send("CA");
+                Assert.DoesNotContain("Vier", Lisa.waitFor("Ch"));
+                Assert.False(Tom.receives("Cm", 500));
+            }
+        }
+    }
+}
