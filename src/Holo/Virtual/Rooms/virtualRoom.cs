@@ -7,6 +7,7 @@ using Holo.Managers;
 using Holo.Virtual.Rooms.Games;
 using Holo.Virtual.Rooms.Items;
 using Holo.Virtual.Rooms.Pathfinding;
+using Holo.Virtual.Rooms.Pets;
 using Holo.Virtual.Users;
 using Ion.Storage;
 
@@ -77,6 +78,8 @@ namespace Holo.Virtual.Rooms
         private readonly Dictionary<int, virtualRoomUser> _Users = new Dictionary<int, virtualRoomUser>();
         private readonly Dictionary<int, floorItem> floorItems = new Dictionary<int, floorItem>();
         private readonly Dictionary<int, wallItem> wallItems = new Dictionary<int, wallItem>();
+        private readonly Dictionary<int, virtualPet> _Pets = new Dictionary<int, virtualPet>();
+        private readonly Random petRandom = new Random();
         private int lastRoomUID;
         private volatile bool Loaded = true;
 
@@ -165,6 +168,11 @@ namespace Holo.Virtual.Rooms
                     floorItems[ID] = new floorItem(ID, templateID, Convert.ToInt32(Item["x"]), Convert.ToInt32(Item["y"]), Convert.ToInt32(Item["z"]), Convert.ToDouble(Item["h"]), Convert.ToString(Item["var"]));
             }
             setSquareStates();
+            foreach (floorItem Item in floorItems.Values)
+            {
+                if (petManager.isNest(Item.Sprite))
+                    loadPet(Item);
+            }
 
             if (Convert.ToInt32(Room["bb_lobby"]) == 1)
                 Lobby = new gameLobby(roomID);
@@ -229,6 +237,11 @@ namespace Holo.Virtual.Rooms
                     Units.Append(Unit.detailsString);
                     Statuses.Append(Unit.statusString + Convert.ToChar(13));
                 }
+                foreach (virtualPet Pet in _Pets.Values)
+                {
+                    Units.Append(Pet.detailsString);
+                    Statuses.Append(Pet.statusString + Convert.ToChar(13));
+                }
                 foreach (floorItem Item in floorItems.Values)
                     Floor.Append(Item.ToString());
                 foreach (wallItem Item in wallItems.Values)
@@ -272,11 +285,19 @@ namespace Holo.Virtual.Rooms
         }
 
         /// <summary>
-        /// Stops the room once its last user has left.
+        /// Stops the room once its last user has left; its pets are stored.
         /// </summary>
         internal void Unload()
         {
             Loaded = false;
+            List<virtualPet> Pets;
+            lock (roomLock)
+            {
+                Pets = new List<virtualPet>(_Pets.Values);
+                _Pets.Clear();
+            }
+            foreach (virtualPet Pet in Pets)
+                petManager.savePet(Pet);
             if (wobbleSquabble != null)
                 wobbleSquabble.Stop();
         }
@@ -305,6 +326,11 @@ namespace Holo.Virtual.Rooms
                 foreach (virtualRoomUser roomUser in _Users.Values)
                 {
                     if (roomUser.X == X && roomUser.Y == Y)
+                        return true;
+                }
+                foreach (virtualPet Pet in _Pets.Values)
+                {
+                    if (Pet.X == X && Pet.Y == Y)
                         return true;
                 }
                 return false;
@@ -527,11 +553,13 @@ namespace Holo.Virtual.Rooms
         /// Moves every walking unit one square with Pathfinder, around the squares other units
         /// hold, and sends the changed statuses in one packet. A moving unit shows the square
         /// it steps to in its mv status. A goal that can't be reached stops the walk.
+        /// Each pet then takes its turn (petCycle).
         /// </summary>
         private void cycle()
         {
             StringBuilder Statuses = new StringBuilder();
             List<virtualRoomUser> Arrived = new List<virtualRoomUser>();
+            List<virtualPet> Finished = new List<virtualPet>();
             lock (roomLock)
             {
                 bool[,] unitMap = new bool[sqState.GetLength(0), sqState.GetLength(1)];
@@ -539,6 +567,11 @@ namespace Holo.Virtual.Rooms
                 {
                     if (inRoom(roomUser.X, roomUser.Y))
                         unitMap[roomUser.X, roomUser.Y] = true;
+                }
+                foreach (virtualPet Pet in _Pets.Values)
+                {
+                    if (inRoom(Pet.X, Pet.Y))
+                        unitMap[Pet.X, Pet.Y] = true;
                 }
 
                 foreach (virtualRoomUser roomUser in _Users.Values)
@@ -583,12 +616,16 @@ namespace Holo.Virtual.Rooms
                     if (Changed)
                         Statuses.Append(roomUser.statusString + Convert.ToChar(13));
                 }
+                foreach (virtualPet Pet in _Pets.Values)
+                    petCycle(Pet, Statuses, Finished);
             }
 
             if (Statuses.Length > 0)
                 sendData("@b" + Statuses.ToString());
             foreach (virtualRoomUser roomUser in Arrived)
                 squareReached(roomUser);
+            foreach (virtualPet Pet in Finished)
+                petFinished(Pet);
         }
 
         /// <summary>
@@ -620,6 +657,260 @@ namespace Holo.Virtual.Rooms
                 if (Trigger.stepX != 0 || Trigger.stepY != 0)
                     walkTo(roomUser, Trigger.stepX, Trigger.stepY);
             }
+        }
+
+        #endregion
+
+        #region Pets
+
+        /// <summary>The shortest and longest wait between a pet's decisions; it sits or lies as long.</summary>
+        private const int petMinMilliseconds = 3000;
+        private const int petMaxMilliseconds = 8000;
+        /// <summary>How long a pet eats, drinks or plays.</summary>
+        private const int petActionMilliseconds = 3000;
+        /// <summary>How far a pet strolls at most on each axis.</summary>
+        private const int petWalkSquares = 3;
+
+        internal int petCount
+        {
+            get { lock (roomLock) return _Pets.Count; }
+        }
+
+        internal virtualPet getPet(int roomUID)
+        {
+            lock (roomLock)
+            {
+                virtualPet Pet;
+                _Pets.TryGetValue(roomUID, out Pet);
+                return Pet;
+            }
+        }
+
+        /// <summary>Whether a pet may stand on the square: it is in the room, open or a rug, and free.</summary>
+        private bool petSquare(int X, int Y)
+        {
+            return inRoom(X, Y) && (sqState[X, Y] == squareState.Open || sqState[X, Y] == squareState.Rug) && !unitOnSquare(X, Y);
+        }
+
+        /// <summary>
+        /// Brings the nest's pet in as a unit: on its saved square, or beside the nest when it has
+        /// none or that square is taken. Nothing when the nest has no pet or the room is full. It
+        /// is shown under roomLock, so no status of it from the loop comes before it.
+        /// </summary>
+        internal void loadPet(floorItem Nest)
+        {
+            virtualPet Pet = petManager.loadPet(Nest.ID);
+            if (Pet == null)
+                return;
+            lock (roomLock)
+            {
+                if (_Pets.Count >= petManager.maxPetsPerRoom)
+                    return;
+                int X = Pet.savedX, Y = Pet.savedY;
+                for (int i = 0; i < 9 && !petSquare(X, Y); i++)
+                {
+                    X = Nest.X - 1 + i % 3;
+                    Y = Nest.Y - 1 + i / 3;
+                }
+                if (!petSquare(X, Y))
+                {
+                    X = Nest.X;
+                    Y = Nest.Y;
+                }
+                Pet.X = X;
+                Pet.Y = Y;
+                Pet.H = squareHeight(X, Y);
+                Pet.Z1 = Pet.savedZ;
+                Pet.Z2 = Pet.savedZ;
+                Pet.roomUID = ++lastRoomUID;
+                Pet.nextDecisionTick = Environment.TickCount;
+                _Pets.Add(Pet.roomUID, Pet);
+                sendData("@\\" + Pet.detailsString);
+                sendData("@b" + Pet.statusString + Convert.ToChar(13));
+            }
+        }
+
+        /// <summary>Stores the nest's pet and takes it out of the room.</summary>
+        internal void removePet(int nestID)
+        {
+            virtualPet Removed = null;
+            lock (roomLock)
+            {
+                foreach (virtualPet Pet in _Pets.Values)
+                {
+                    if (Pet.nestID == nestID)
+                        Removed = Pet;
+                }
+                if (Removed == null)
+                    return;
+                _Pets.Remove(Removed.roomUID);
+            }
+            petManager.savePet(Removed);
+            sendData("@]" + Removed.roomUID);
+        }
+
+        /// <summary>
+        /// A pet's turn in the loop, under roomLock: its timed statuses run out; it steps a square
+        /// towards its goal, or starts eating, drinking or playing once beside the item it went
+        /// to; it is done at actionEndTick; else it decides at its nextDecisionTick.
+        /// </summary>
+        private void petCycle(virtualPet Pet, StringBuilder Statuses, List<virtualPet> Finished)
+        {
+            int Now = Environment.TickCount;
+            bool Changed = Pet.removeExpiredStatuses(Now) | Pet.containsStatus("mv");
+            Pet.removeStatus("mv");
+            if (Pet.goalX != -1)
+            {
+                if (Pet.Action != petAction.None && Math.Abs(Pet.X - Pet.goalX) <= 1 && Math.Abs(Pet.Y - Pet.goalY) <= 1)
+                {
+                    Changed = true;
+                    Pet.Z1 = Rotation.Calculate(Pet.X, Pet.Y, Pet.goalX, Pet.goalY);
+                    Pet.Z2 = Pet.Z1;
+                    Pet.addStatus(Pet.Action.ToString().ToLowerInvariant(), "", petActionMilliseconds);
+                    Pet.actionEndTick = Now + petActionMilliseconds;
+                    Pet.goalX = -1;
+                    Pet.goalY = -1;
+                }
+                else
+                {
+                    Coord Next = gamePathfinder.getNextStep(Pet.X, Pet.Y, Pet.goalX, Pet.goalY);
+                    if (!petSquare(Next.X, Next.Y))
+                    {
+                        Pet.goalX = -1;
+                        Pet.goalY = -1;
+                        Pet.Action = petAction.None;
+                    }
+                    else
+                    {
+                        Pet.Z1 = Rotation.Calculate(Pet.X, Pet.Y, Next.X, Next.Y);
+                        Pet.Z2 = Pet.Z1;
+                        double nextH = squareHeight(Next.X, Next.Y);
+                        Pet.addStatus("mv", Next.X + "," + Next.Y + "," + virtualPet.formatHeight(nextH));
+                        // As a user's, the status shows the square the pet leaves and the one it steps to.
+                        Statuses.Append(Pet.statusString + Convert.ToChar(13));
+                        Changed = false;
+                        Pet.X = Next.X;
+                        Pet.Y = Next.Y;
+                        Pet.H = nextH;
+                        if (Pet.X == Pet.goalX && Pet.Y == Pet.goalY)
+                        {
+                            Pet.goalX = -1;
+                            Pet.goalY = -1;
+                        }
+                    }
+                }
+            }
+            else if (Pet.Action != petAction.None)
+            {
+                if (Now - Pet.actionEndTick >= 0)
+                    Finished.Add(Pet);
+            }
+            else if (Now - Pet.nextDecisionTick >= 0)
+                Changed |= petDecide(Pet, Now);
+            if (Changed)
+                Statuses.Append(Pet.statusString + Convert.ToChar(13));
+        }
+
+        /// <summary>
+        /// A hungry pet goes to food, a thirsty one to water, an unhappy one to a toy; else it
+        /// strolls a few squares, sits or lies down. True when its status changed.
+        /// </summary>
+        private bool petDecide(virtualPet Pet, int Now)
+        {
+            int Wait = petRandom.Next(petMinMilliseconds, petMaxMilliseconds);
+            Pet.nextDecisionTick = Now + Wait;
+            // Happiness has Hunger's scale (maxHappiness is maxHunger), so it is low where hunger is.
+            if (!(Pet.Hunger <= petManager.hungryAt && petGoTo(Pet, petAction.Eat))
+                && !(Pet.Thirst <= petManager.thirstyAt && petGoTo(Pet, petAction.Drink))
+                && !(Pet.Happiness <= petManager.hungryAt && petGoTo(Pet, petAction.Play)))
+            {
+                switch (petRandom.Next(3))
+                {
+                    case 0:
+                        Pet.goalX = Pet.X + petRandom.Next(-petWalkSquares, petWalkSquares + 1);
+                        Pet.goalY = Pet.Y + petRandom.Next(-petWalkSquares, petWalkSquares + 1);
+                        break;
+                    case 1:
+                        Pet.addStatus("sit", virtualPet.formatHeight(Pet.H), Wait);
+                        return true;
+                    default:
+                        Pet.addStatus("lay", virtualPet.formatHeight(Pet.H), Wait);
+                        return true;
+                }
+            }
+            bool Changed = Pet.containsStatus("sit") || Pet.containsStatus("lay");
+            Pet.removeStatus("sit");
+            Pet.removeStatus("lay");
+            return Changed;
+        }
+
+        /// <summary>Sends the pet to the nearest item in the room that serves it for the action.</summary>
+        private bool petGoTo(virtualPet Pet, petAction Action)
+        {
+            floorItem Nearest = null;
+            int Distance = int.MaxValue;
+            foreach (floorItem Item in floorItems.Values)
+            {
+                int itemDistance = Math.Max(Math.Abs(Item.X - Pet.X), Math.Abs(Item.Y - Pet.Y));
+                if (itemDistance < Distance && petServes(Item, Pet, Action))
+                {
+                    Nearest = Item;
+                    Distance = itemDistance;
+                }
+            }
+            if (Nearest == null)
+                return false;
+            Pet.Action = Action;
+            Pet.actionItemID = Nearest.ID;
+            Pet.goalX = Nearest.X;
+            Pet.goalY = Nearest.Y;
+            return true;
+        }
+
+        /// <summary>
+        /// Food that suits the pet and isn't used up, a water bowl that isn't empty, or a toy.
+        /// </summary>
+        private static bool petServes(floorItem Item, virtualPet Pet, petAction Action)
+        {
+            string Sprite = Item.Sprite;
+            if (Action == petAction.Eat)
+                return petManager.foodSuits(Sprite, Pet.Type) && (petManager.isSingleMeal(Sprite) || petManager.readState(Item.Var, 0) < petManager.emptyFoodBowl);
+            if (Action == petAction.Drink)
+                return petManager.isWaterBowl(Sprite) && petManager.readState(Item.Var, petManager.fullWaterBowl) > 0;
+            return Action == petAction.Play && petManager.isToy(Sprite);
+        }
+
+        /// <summary>
+        /// The pet is done with its item, if that still serves it: it has eaten, drunk or played
+        /// now; a single meal is used up, other food counts its var up, a water bowl counts down.
+        /// </summary>
+        private void petFinished(virtualPet Pet)
+        {
+            petAction Action = Pet.Action;
+            Pet.Action = petAction.None;
+            floorItem Item = getFloorItem(Pet.actionItemID);
+            if (Item == null || !petServes(Item, Pet, Action))
+                return;
+
+            if (Action == petAction.Eat)
+                Pet.lastEat = petManager.Timestamp;
+            else if (Action == petAction.Drink)
+                Pet.lastDrink = petManager.Timestamp;
+            else
+                Pet.lastPlay = petManager.Timestamp;
+            if (Action == petAction.Eat && petManager.isSingleMeal(Item.Sprite))
+            {
+                using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
+                {
+                    dbClient.AddParamWithValue("id", Item.ID);
+                    dbClient.runQuery("DELETE FROM furniture WHERE id = @id LIMIT 1");
+                }
+                removeItem(Item.ID);
+            }
+            else if (Action == petAction.Eat)
+                setItemVar(Item.ID, (petManager.readState(Item.Var, 0) + 1).ToString());
+            else if (Action == petAction.Drink)
+                setItemVar(Item.ID, (petManager.readState(Item.Var, petManager.fullWaterBowl) - 1).ToString());
         }
 
         #endregion

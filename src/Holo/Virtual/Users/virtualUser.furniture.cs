@@ -109,7 +109,8 @@ namespace Holo.Virtual.Users
         }
 
         /// <summary>
-        /// Puts a floor item from the hand into the room; only in the user's own room.
+        /// Puts a floor item from the hand into the room; only in the user's own room. A nest
+        /// brings its pet in; a room with the most pets refuses one more.
         /// </summary>
         private void placeFloorItem(int itemID, int X, int Y, int Rotation)
         {
@@ -118,6 +119,11 @@ namespace Holo.Virtual.Users
             catalogueManager.itemTemplate Template = ownsRoom ? handItem(itemID, out templateID, out Var) : null;
             if (Template == null || Template.typeID != 1 || Rotation < 0 || Rotation > 7 || !Room.canPlaceItem(templateID, X, Y, Rotation))
                 return;
+            if (petManager.isNest(Template.Sprite) && Room.petCount >= petManager.maxPetsPerRoom)
+            {
+                sendData("BK" + petManager.roomFullText);
+                return;
+            }
 
             double H = Room.squareHeight(X, Y);
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
@@ -131,7 +137,10 @@ namespace Holo.Virtual.Users
                 if (dbClient.runQueryCount("UPDATE furniture SET roomid = @roomid,x = @x,y = @y,z = @z,h = @h WHERE id = @id AND roomid = '0' LIMIT 1") != 1)
                     return;
             }
-            Room.placeFloorItem(new floorItem(itemID, templateID, X, Y, Rotation, H, Var));
+            floorItem Item = new floorItem(itemID, templateID, X, Y, Rotation, H, Var);
+            Room.placeFloorItem(Item);
+            if (petManager.isNest(Template.Sprite))
+                Room.loadPet(Item);
             refreshHand("update");
         }
 
@@ -162,7 +171,7 @@ namespace Holo.Virtual.Users
 
         /// <summary>
         /// Picks an item up into its owner's hand; only in the user's own room. A sound machine
-        /// or jukebox loses its playlist.
+        /// or jukebox loses its playlist; a nest's pet is stored and leaves.
         /// </summary>
         private void pickUpItem(int itemID)
         {
@@ -182,6 +191,8 @@ namespace Holo.Virtual.Users
             Room.removeItem(itemID);
             if (Floor != null && soundMachineManager.isSoundFurni(Floor.Sprite))
                 soundMachineManager.clearPlaylist(itemID);
+            if (Floor != null && petManager.isNest(Floor.Sprite))
+                Room.removePet(itemID);
             refreshHand("update");
         }
 
