@@ -64,6 +64,11 @@ namespace Holo.Tests
                 Marco.send("BI", machineID, Songs[0].ID);
                 Assert.Contains(stripExtra(diskID, diskVar(Songs[0], "marco")), Marco.waitFor("BLupdate"));
                 Assert.True(getSong(Songs[0].ID).isBurnt);
+
+                // Placed in the room, the disk shows its song as in the hand.
+                Marco.send("@J", diskID, 9, 8, 0);
+                Assert.EndsWith((char)2 + stripExtra(diskID, diskVar(Songs[0], "marco")) + (char)2, Marco.waitFor("A]"));
+                Marco.send("@N", diskID);
                 Marco.send("@N", machineID);
                 Marco.waitFor("A^");
             }

@@ -165,7 +165,7 @@ namespace Holo.Virtual.Rooms
                 if (catalogueManager.getTemplate(templateID).typeID == 2)
                     wallItems[ID] = new wallItem(ID, templateID, Convert.ToString(Item["wallpos"]), Convert.ToString(Item["var"]));
                 else
-                    floorItems[ID] = new floorItem(ID, templateID, Convert.ToInt32(Item["x"]), Convert.ToInt32(Item["y"]), Convert.ToInt32(Item["z"]), Convert.ToDouble(Item["h"]), Convert.ToString(Item["var"]));
+                    floorItems[ID] = diskShown(new floorItem(ID, templateID, Convert.ToInt32(Item["x"]), Convert.ToInt32(Item["y"]), Convert.ToInt32(Item["z"]), Convert.ToDouble(Item["h"]), Convert.ToString(Item["var"])));
             }
             setSquareStates();
             foreach (floorItem Item in floorItems.Values)
@@ -451,7 +451,7 @@ namespace Holo.Virtual.Rooms
         {
             lock (roomLock)
             {
-                floorItems[Item.ID] = Item;
+                floorItems[Item.ID] = diskShown(Item);
                 setSquareStates();
             }
             sendData("A]" + Item.ToString());
@@ -462,6 +462,14 @@ namespace Holo.Virtual.Rooms
             lock (roomLock)
                 wallItems[Item.ID] = Item;
             sendData("AS" + Item.ToString());
+        }
+
+        /// <summary>A song disk shows its song as stripExtra gives it where the room lists it.</summary>
+        private static floorItem diskShown(floorItem Item)
+        {
+            if (soundMachineManager.isSongDisk(Item.Sprite))
+                Item.Var = soundMachineManager.stripExtra(Item.ID, Item.Var);
+            return Item;
         }
 
         internal floorItem getFloorItem(int itemID)
