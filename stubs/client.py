@@ -74,7 +74,7 @@ class Reader:
             self.pos += 1
         return text
 
-def print_mus(body):
+def print_mus(body, photo_id):
     r = Reader(body)
     r.int(); r.int()
     subject = r.string().decode("latin-1")
@@ -96,7 +96,7 @@ def print_mus(body):
             props[symbol] = value
         line = "MUS %s" % subject
         if "image" in props:
-            name = "photo-%d.bin" % int(time.time() * 1000)
+            name = "photo-%s.bin" % photo_id
             open(name, "wb").write(props["image"])
             line += " image %d bytes md5 %s (%s)" % (len(props["image"]), hashlib.md5(props["image"]).hexdigest(), name)
         if "time" in props:
@@ -113,6 +113,7 @@ class Camera:
         self.sock = socket.create_connection((host, port))
         self.websocket = websocket
         self.buffer = b""
+        self.photo_id = None
         if websocket:
             key = base64.b64encode(os.urandom(16)).decode()
             request = "GET /mus HTTP/1.1\r\nHost: %s\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: %s\r\nSec-WebSocket-Version: 13\r\n" % (host, key)
@@ -155,7 +156,7 @@ class Camera:
                 mus, raw = mus + raw, b""
             while len(mus) >= 6 and len(mus) >= 6 + struct.unpack(">i", mus[2:6])[0]:
                 length = struct.unpack(">i", mus[2:6])[0]
-                print_mus(mus[6:6 + length])
+                print_mus(mus[6:6 + length], self.photo_id)
                 mus = mus[6 + length:]
             chunk = self.sock.recv(65536)
             if not chunk:
@@ -203,6 +204,8 @@ def main():
             props = mus_props([("image", 20, image), ("cs", 1, struct.pack(">i", int(words[3])))])
             camera.send(mus_frame("BINDATA", 10, props))
         elif words[0] == "mus":
+            if words[1] == "GETBINDATA":
+                camera.photo_id = words[2]
             text = line.split(None, 2)[2] if len(words) > 2 else ""
             text = text[1:-1] if len(text) >= 2 and text[0] == text[-1] == '"' else text
             data = text.encode("latin-1")
