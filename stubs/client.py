@@ -7,8 +7,9 @@ Every server packet is printed with its control characters shown as [n].
 
 Other lines:
   sleep SECONDS                      wait, so that the server's answers arrive
-  mus open raw|ws|web [FORWARDED]    open a camera connection: raw MUS or a WebSocket on the MUS
-                                     port, or a WebSocket on the web port with X-Forwarded-For
+  mus open raw|ws|web [FORWARDED]    open a camera connection (closing the one before): raw MUS or a
+                                     WebSocket on the MUS port, or a WebSocket on the web port with
+                                     X-Forwarded-For
   mus SUBJECT [TEXT]                 send a MUS message with string content
   mus BINDATA FILE CHECKSUM          send a photo (the property list image, cs)
   mus GETBINDATA PHOTOID             fetch a photo; it is written to photo-PHOTOID.bin
@@ -158,7 +159,10 @@ class Camera:
                 length = struct.unpack(">i", mus[2:6])[0]
                 print_mus(mus[6:6 + length], self.photo_id)
                 mus = mus[6 + length:]
-            chunk = self.sock.recv(65536)
+            try:
+                chunk = self.sock.recv(65536)
+            except OSError:
+                chunk = b""
             if not chunk:
                 print("MUS connection closed", flush=True)
                 return
@@ -195,6 +199,10 @@ def main():
         if words[0] == "sleep":
             time.sleep(float(words[1]))
         elif words[0] == "mus" and words[1] == "open":
+            try:
+                camera and camera.sock.shutdown(socket.SHUT_RDWR)
+            except OSError:
+                pass
             if words[2] == "web":
                 camera = Camera(args.host, args.web_port, True, words[3] if len(words) > 3 else None)
             else:
