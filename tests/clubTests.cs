@@ -7,16 +7,21 @@ namespace Holo.Tests
     [Collection("server")]
     public class clubTests
     {
-        /// <summary>Gives the user no club row and an empty hand; a row is written when Club is given.</summary>
-        private static void setClub(string Name, string Club)
+        /// <summary>
+        /// Gives the user no club row and an empty hand; a Member has two months bought, ten days
+        /// left, one gift received and one due, and the next one a minute ago.
+        /// </summary>
+        private static void setClub(string Name, bool Member)
         {
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
             {
                 dbClient.AddParamWithValue("name", Name);
-                dbClient.AddParamWithValue("now", clubManager.Now());
                 dbClient.runQuery("DELETE users_club, furniture FROM users LEFT JOIN users_club ON users_club.userid = users.id LEFT JOIN furniture ON furniture.ownerid = users.id WHERE users.name = @name");
-                if (Club != null)
-                    dbClient.runQuery("INSERT INTO users_club (userid,club_expires,club_total,gifts_due,gift_next,gifts_received) SELECT id," + Club + " FROM users WHERE name = @name");
+                dbClient.AddParamWithValue("expires", clubManager.Now() + 864000);
+                dbClient.AddParamWithValue("total", 2 * clubManager.monthSeconds);
+                dbClient.AddParamWithValue("next", clubManager.Now() - 60);
+                if (Member)
+                    dbClient.runQuery("INSERT INTO users_club (userid,club_expires,club_total,gifts_due,gift_next,gifts_received) SELECT id,@expires,@total,1,@next,1 FROM users WHERE name = @name");
             }
         }
 
@@ -28,7 +33,7 @@ namespace Holo.Tests
         [Fact]
         public void buyingAMonthGivesThirtyOneDaysAndTheSofa()
         {
-            setClub("tom", null);
+            setClub("tom", false);
             furnitureTests.setCredits("tom", 100);
             using (testClient Tom = testClient.login("tom", "tom123"))
             {
@@ -44,7 +49,7 @@ namespace Holo.Tests
         [Fact]
         public void tooFewCreditsOrAnUnknownChoiceBuyNothing()
         {
-            setClub("tom", null);
+            setClub("tom", false);
             furnitureTests.setCredits("tom", 24);
             using (testClient Tom = testClient.login("tom", "tom123"))
             {
@@ -64,7 +69,7 @@ namespace Holo.Tests
         public void aPassedGiftIsGivenAtLoginAndAMissingSpriteIsSkipped()
         {
             // One gift left due and one month passed: hc_tv and hcamme are due, but hc_tv is no gift now.
-            setClub("lisa", "@now + 864000,2 * " + clubManager.monthSeconds + ",1,@now - 60,1");
+            setClub("lisa", true);
             using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
                 dbClient.runQuery("UPDATE catalogue_items SET catalogue_id_page = 1 WHERE name_cct = 'hc_tv'");
             try
