@@ -35,6 +35,28 @@ namespace Holo.Tests
             }
         }
 
+        /// <summary>The team points of a Ct packet, summed; -1 when it changes no tile.</summary>
+        private static int pointsWithTiles(string Status)
+        {
+            clientPacketReader Reader = new clientPacketReader("__" + Status);
+            int[] Fields = { 7, 3, 4 }; // VL64s after a ball's, a powerup's and a pin's type
+            for (int Objects = Reader.readVL64(); Objects > 0; Objects--)
+                for (int Field = Fields[Reader.readVL64()]; Field > 0; Field--)
+                    Reader.readVL64();
+            int Tiles = 0;
+            for (int List = 0; List < 2; List++)
+            {
+                int Count = Reader.readVL64();
+                Tiles += Count;
+                for (int Field = Count * 4; Field > 0; Field--)
+                    Reader.readVL64();
+            }
+            int Points = 0;
+            for (int Team = Reader.readVL64(); Team > 0; Team--)
+                Points += Reader.readVL64();
+            return Tiles > 0 ? Points : -1;
+        }
+
         [Fact]
         public void createJoinStartPlayARoundAndPlayAgain()
         {
@@ -73,6 +95,12 @@ namespace Holo.Tests
 
                     Marco.waitFor("Cw");
                     Marco.send("CK", 6, 6);
+                    // The status that paints a tile carries the team points that include it.
+                    int Points;
+                    do
+                        Points = pointsWithTiles(Marco.waitFor("Ct"));
+                    while (Points < 0);
+                    Assert.True(Points > 0);
                     string Results = Lisa.waitFor("Cx");
                     Assert.DoesNotContain("marco" + (char)2 + Encoding.encodeVL64(0), Results);
 

@@ -1372,9 +1372,6 @@ namespace Holo.Virtual.Rooms.Games
             // positions.
             List<string> Objects = new List<string>(queuedObjects);
             queuedObjects.Clear();
-            // Scores are recalculated before the status is built so the team points in this packet
-            // match the tiles.
-            calculateScores();
 
             foreach (gamePlayer Player in activePlayers)
             {
@@ -1393,6 +1390,9 @@ namespace Holo.Virtual.Rooms.Games
                 Objects.Add(Encoding.encodeVL64(objectBall) + ballObject(Player, false));
             }
 
+            // Scores are recalculated after the balls have rolled and before the status is built,
+            // so the team points in this packet match its tiles.
+            calculateScores();
             sendStatus(Objects);
         }
 
