@@ -148,6 +148,14 @@ namespace Holo.Tests
                     Camera.send(musMessage.withString("LOGIN", "lisa lisa124"));
                     Assert.True(Camera.closes());
                 }
+                using (cameraClient Camera = new cameraClient(musSocketServer.Port))
+                using (DatabaseClient dbClient = Eucalypt.dbManager.GetClient())
+                {
+                    // her user ID, from her address, without her password
+                    dbClient.AddParamWithValue("name", "lisa");
+                    Camera.send(musMessage.withString("LOGIN", dbClient.getInt("SELECT id FROM users WHERE name = @name").ToString()));
+                    Assert.True(Camera.closes());
+                }
             }
         }
 

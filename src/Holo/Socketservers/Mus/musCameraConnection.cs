@@ -274,14 +274,15 @@ namespace Holo.Socketservers.Mus
                 if (candidate != null && passwordMatches(candidate.userID, data[1])) User = candidate;
             }
 
-            // A numeric name is taken as the user ID of an online player from the same address.
-            if (User == null && name.Length > 0 && name.Length <= 10 && isDigits(name))
+            // A numeric name is taken as the user ID of an online player from the same address,
+            // with that user's password.
+            if (User == null && data.Length == 2 && name.Length > 0 && name.Length <= 10 && isDigits(name))
             {
                 int UserID;
                 if (int.TryParse(name, out UserID))
                 {
                     virtualUser candidate = userManager.getUser(UserID);
-                    if (candidate != null && candidate._isLoggedIn && candidate.IP == remoteIP)
+                    if (candidate != null && candidate._isLoggedIn && candidate.IP == remoteIP && passwordMatches(UserID, data[1]))
                         User = candidate;
                 }
             }
@@ -321,7 +322,7 @@ namespace Holo.Socketservers.Mus
             }
 
             photoText = "";
-            send(musMessage.withString("BINDATA_SAVED", userID.ToString()));
+            send(musMessage.withString("BINDATA_SAVED", photoID.ToString()));
             User.refreshHand("new");
             User.sendFilm();
         }
