@@ -60,9 +60,20 @@ namespace Holo.Tests
                 Lisa.send("@V", 7, 9);
                 Assert.EndsWith(",4,3/", nextStatus(Marco, lisaID));
 
+                // Facing larger X, a square up and to the right gives 1; facing smaller Y, a square
+                // up and to the left gives 7.
+                Lisa.send("@W", 6, 8);
+                while (nextStatus(Marco, lisaID).Contains("mv ")) ;
+                Lisa.send("@V", 7, 7);
+                Assert.EndsWith(",2,1/", nextStatus(Marco, lisaID));
+                Lisa.send("@W", 6, 7);
+                while (nextStatus(Marco, lisaID).Contains("mv ")) ;
+                Lisa.send("@V", 5, 6);
+                Assert.EndsWith(",0,7/", nextStatus(Marco, lisaID));
+
                 // 4,4 has no floor: the unit stays where it is.
                 Lisa.send("@W", 4, 4);
-                Assert.False(Marco.receives("@b" + lisaID + " 5,8,0,4,3/mv", 1500));
+                Assert.False(Marco.receives("@b" + lisaID + " 6,7,0,0,7/mv", 1500));
 
                 Lisa.send("@Q");
                 Assert.Equal(lisaID, Marco.waitFor("@]"));

@@ -33,7 +33,7 @@ namespace Holo.Virtual.Rooms.Pathfinding {
 			if (headRot == 2 && X <= toX && Y < toY)
 				return 3;
 			if (headRot == 2 && X <= toX && Y > toY)
-				return 5;
+				return 1;
 			if (headRot == 2 && X < toX && Y == toY)
 				return 2;
 			if (headRot == 4 && X > toX && Y <= toY)
@@ -49,7 +49,7 @@ namespace Holo.Virtual.Rooms.Pathfinding {
 			if (headRot == 6 && X > toX && Y == toY)
 				return 6;
 			if(headRot == 0 && X > toX && Y >= toY)
-				return 9;
+				return 7;
 			if(headRot == 0 && X < toX && Y >= toY)
 				return 1;
 			if(headRot == 0 && X == toX && Y > toY)
