@@ -35,8 +35,8 @@ namespace Holo.Tests
             }
         }
 
-        /// <summary>The team points of a Ct packet, summed; -1 when it changes no tile.</summary>
-        private static int pointsWithTiles(string Status)
+        /// <summary>The team points of a Ct packet, summed or of one team; -1 when it changes no tile.</summary>
+        private static int pointsWithTiles(string Status, int Team = -1)
         {
             clientPacketReader Reader = new clientPacketReader("__" + Status);
             int[] Fields = { 7, 3, 4 }; // VL64s after a ball's, a powerup's and a pin's type
@@ -52,8 +52,12 @@ namespace Holo.Tests
                     Reader.readVL64();
             }
             int Points = 0;
-            for (int Team = Reader.readVL64(); Team > 0; Team--)
-                Points += Reader.readVL64();
+            for (int Teams = Reader.readVL64(), Each = 0; Each < Teams; Each++)
+            {
+                int Value = Reader.readVL64();
+                if (Team == -1 || Team == Each)
+                    Points += Value;
+            }
             return Tiles > 0 ? Points : -1;
         }
 
@@ -116,6 +120,60 @@ namespace Holo.Tests
                     Lisa.send("CM");
                     Marco.waitFor("Cy");
                     Assert.Equal(Encoding.encodeVL64(16), Lisa.waitFor("A|"));
+                }
+            }
+            finally
+            {
+                twentyTickets("marco");
+                twentyTickets("lisa");
+                Config.Game_Countdown_Seconds = Countdown;
+                Config.Game_BattleBall_gameLength_Seconds = Length;
+            }
+        }
+
+        [Fact]
+        public void sealingARingTakesTheOtherTeamsPointsForTheTileInside()
+        {
+            int Countdown = Config.Game_Countdown_Seconds, Length = Config.Game_BattleBall_gameLength_Seconds;
+            Config.Game_Countdown_Seconds = 1;
+            Config.Game_BattleBall_gameLength_Seconds = 60; // the test leaves long before
+            try
+            {
+                using (testClient Marco = inLobby("marco"))
+                using (testClient Lisa = inLobby("lisa"))
+                {
+                    Marco.send("CD", "Ring", 1, 2, 0); // no powerups
+                    int ID = gameID(Marco.waitFor("Ci"));
+                    Lisa.send("CE", ID, 1);
+                    Assert.Contains("lisa" + (char)2, Marco.waitFor("Ci"));
+                    Marco.send("CI");
+                    foreach (testClient Client in new[] { Marco, Lisa })
+                    {
+                        Client.waitFor("Cq");
+                        Client.send("CJ");
+                        Client.waitFor("Cs");
+                    }
+
+                    // Lisa paints 7,7 next to her spawn; marco, from 1,1, then lands three times on
+                    // each of its four neighbours, which seals them and fills 7,7 in his colour.
+                    Marco.waitFor("Cw");
+                    Lisa.send("CK", 7, 7);
+                    int[][] Ring = { new[] { 7, 6 }, new[] { 6, 7 }, new[] { 7, 8 }, new[] { 8, 7 } };
+                    string Status = null;
+                    for (int Step = 0; Step < 12; Step++)
+                    {
+                        int[] Goal = Ring[Step % 4];
+                        Marco.send("CK", Goal[0], Goal[1]);
+                        // Two balls, marco's (object 1) first, and his on the goal.
+                        string Landed = Encoding.encodeVL64(2) + Encoding.encodeVL64(0) + Encoding.encodeVL64(1) +
+                                        Encoding.encodeVL64(Goal[0]) + Encoding.encodeVL64(Goal[1]);
+                        do
+                            Status = Marco.waitFor("Ct");
+                        while (!Status.StartsWith(Landed));
+                        if (Step == 0)
+                            Assert.Equal(6, pointsWithTiles(Status, 1)); // lisa's Clicked 7,7
+                    }
+                    Assert.Equal(0, pointsWithTiles(Status, 1));
                 }
             }
             finally

@@ -1703,6 +1703,8 @@ namespace Holo.Virtual.Rooms.Games
                     if (Tile.State == bbTileState.Sealed)
                         continue; // already sealed
 
+                    // As in addScore, the other teams' entries go with the old colour.
+                    Tile.Scores.RemoveAll(delegate(bbScore Score) { return Score.teamID != teamID; });
                     Tile.Colour = Sealed.Colour;
                     Tile.State = bbTileState.Sealed;
                     filledTiles.Add(Tile);
@@ -1994,11 +1996,12 @@ namespace Holo.Virtual.Rooms.Games
         {
             Player.ballState = Power;
             queueBallUpdate(Player);
+            int Use = ++Player.powerCount;
             addTimer(powerMilliseconds, delegate
             {
-                // When the state changed meanwhile, say through a stun, the timer doesn't clear
-                // it.
-                if (Player.ballState != Power)
+                // When the state changed meanwhile, say through a stun, or the power was used
+                // again, this timer doesn't clear it.
+                if (Player.ballState != Power || Player.powerCount != Use)
                     return; // hit since
 
                 Player.ballState = bbBallState.Normal;
@@ -2012,9 +2015,11 @@ namespace Holo.Virtual.Rooms.Games
             Player.walkingAllowed = false;
             Player.ballState = State;
             queueBallUpdate(Player);
+            int Stun = ++Player.stunCount;
             addTimer(stunMilliseconds, delegate
             {
-                if (!Player.inGame)
+                // A newer stun runs its own five seconds.
+                if (!Player.inGame || Player.stunCount != Stun)
                     return;
 
                 // Walking comes back only when the match is still on; a stun that ends in the

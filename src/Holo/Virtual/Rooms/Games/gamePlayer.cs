@@ -31,6 +31,10 @@ namespace Holo.Virtual.Rooms.Games
         internal int goalX = -1;
         internal int goalY = -1;
         internal int Score;
+        /// <summary>Stuns so far; a stun's timer ends it only while no newer one came.</summary>
+        internal int stunCount;
+        /// <summary>Uses of a timed power so far, likewise.</summary>
+        internal int powerCount;
         internal bbBallState ballState = bbBallState.Normal;
         /// <summary>The opponent whose colour this ball paints, set by a Harlequin.</summary>
         internal gamePlayer colouringFor;
