@@ -32,6 +32,7 @@ namespace Holo.Managers
         internal const int insideMachine = -3;      // roomid parked furni is kept under
         internal const int tenthsPerSlot = 20;
         internal const string diskSprite = "song_disk";
+        private static readonly object slotLock = new object();   // held from a slot's check to its filling
 
         internal static bool isSoundMachine(string Sprite)
         {
@@ -592,12 +593,13 @@ namespace Holo.Managers
         /// <summary>moves an item from the user's hand into a free slot of a machine</summary>
         internal static bool putInMachine(int itemID, int userID, int machineID, int Slot)
         {
+            lock (slotLock)
             using (DatabaseClient DB = Eucalypt.dbManager.GetClient())
             {
                 DB.AddParamWithValue("machineid", machineID);
                 DB.AddParamWithValue("slot", Slot);
-                // The slot must be empty. Two calls at the same moment could both get past this
-                // check before either update runs.
+                // The slot must be empty. The lock keeps a second call from passing this check
+                // before the first one's update has run.
                 if (DB.findsResult("SELECT id FROM furniture WHERE roomid = '" + insideMachine.ToString() + "' AND soundmachine_machineid = @machineid AND soundmachine_slot = @slot LIMIT 1")) return false;
 
                 DB.AddParamWithValue("id", itemID);
