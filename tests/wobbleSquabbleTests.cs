@@ -1,4 +1,6 @@
 using System;
+using Holo.Managers;
+using Holo.Virtual.Users;
 using Ion.Storage;
 using Xunit;
 
@@ -73,6 +75,42 @@ namespace Holo.Tests
                 // The winner may walk off the beam: she jumps into the water.
                 Lisa.send("@W", 20, 11);
                 Assert.StartsWith(lisaID + " 20,11,0,", waitStatus(Marco, lisaID, "swim"));
+            }
+        }
+
+        [Fact]
+        public void aStarterWithoutTicketsFallsInAndTheQueueMovesUp()
+        {
+            setTickets("marco", 20);
+            setTickets("lisa", 20);
+            setTickets("tom", 20);
+            using (testClient Marco = testClient.login("marco", "marco123"))
+            using (testClient Lisa = testClient.login("lisa", "lisa123"))
+            using (testClient Tom = testClient.login("tom", "tom123"))
+            {
+                string marcoID = enterPool(Marco, "marco");
+                string lisaID = enterPool(Lisa, "lisa");
+                string tomID = enterPool(Tom, "tom");
+
+                // Marco on the start tile 21,15, Tom queueing behind him on 21,16.
+                Marco.send("@W", 18, 12);
+                waitStatus(Marco, marcoID, "swim");
+                Marco.send("@W", 21, 17);
+                while (!waitStatus(Lisa, marcoID, "/").StartsWith(marcoID + " 21,15,")) ;
+                Tom.send("@W", 18, 12);
+                waitStatus(Tom, tomID, "swim");
+                Tom.send("@W", 21, 17);
+                while (!waitStatus(Lisa, tomID, "/").StartsWith(tomID + " 21,16,")) ;
+
+                // Marco's tickets are spent while he waits; Lisa comes to the other start tile.
+                foreach (virtualUser User in userManager.getUsersSnapshot())
+                    if (User._Username == "marco")
+                        User.sendTickets(0);
+                Lisa.send("@W", 18, 12);
+                waitStatus(Lisa, lisaID, "swim");
+                Lisa.send("@W", 21, 9);
+                Assert.StartsWith("Je hebt minstens 1 ticket(s) nodig", Marco.waitFor("BK", 20000));
+                Assert.Equal("0:" + tomID + (char)13 + "1:" + lisaID, Lisa.waitFor("As", 10000));
             }
         }
 

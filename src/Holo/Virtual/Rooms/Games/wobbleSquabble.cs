@@ -491,6 +491,9 @@ namespace Holo.Virtual.Rooms.Games
 
             for (int i = 0; i < NotEnough.Count; i++)
                 throwInWater(NotEnough[i], NotEnoughLaunch[i]);
+            // The queue moves up onto a start tile left free.
+            if (NotEnough.Count > 0)
+                moveQueue(roomUsers);
         }
 
         string notEnoughTickets()
