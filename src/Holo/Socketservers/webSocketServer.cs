@@ -31,7 +31,7 @@ namespace Holo.Socketservers
         internal const int textMessage = 1;
         internal const int binaryMessage = 2;
 
-        private const int nextPiece = 0;
+        private const int continuationFrame = 0;
         private const int closeFrame = 8;
         private const int pingFrame = 9;
         private const int pongFrame = 10;
@@ -287,27 +287,27 @@ namespace Holo.Socketservers
             if (Opcode >= 0x8)
             {
                 if (!Final || Payload.Length > 125) return false; // RFC 6455 control frames
-                if (Opcode == 0x8)
+                if (Opcode == closeFrame)
                 {
                     // Echoes at most the 2-byte status code and drops any reason text. An empty
                     // close payload gets an empty close reply.
                     byte[] Close = new byte[Math.Min(2, Payload.Length)];
                     Buffer.BlockCopy(Payload, 0, Close, 0, Close.Length);
-                    Owner.webSocketSend(frame(0x8, Close));
+                    Owner.webSocketSend(frame(closeFrame, Close));
                     return false;
                 }
-                if (Opcode == 0x9)
+                if (Opcode == pingFrame)
                 {
                     // The owner can refuse a ping, and a refusal closes the connection.
                     if (!Owner.webSocketPing()) return false;
-                    Owner.webSocketSend(frame(0xA, Payload));
+                    Owner.webSocketSend(frame(pongFrame, Payload));
                     return true;
                 }
                 // Pongs are ignored. Any other control opcode closes the connection.
-                return Opcode == 0xA;
+                return Opcode == pongFrame;
             }
 
-            if (Opcode == 0x1 || Opcode == 0x2)
+            if (Opcode == textMessage || Opcode == binaryMessage)
             {
                 // A new data frame while a fragmented message is still open is a protocol error.
                 if (Message != null) return false;
@@ -320,7 +320,7 @@ namespace Holo.Socketservers
                 // The first fragment opens the stream and falls through to be appended.
                 Message = new MemoryStream();
             }
-            else if (Opcode != 0 || Message == null)
+            else if (Opcode != continuationFrame || Message == null)
                 return false;
 
             // The size limit applies to the total of all fragments, not to each one.

@@ -9,7 +9,7 @@ namespace Holo.Virtual.Rooms.Pathfinding {
 		}
 	}
 
-	public class dribbelaerPath {
+	public class coordPath {
 		internal Coord Pop() {
 			try { return (Coord) Coords.Pop(); }
 			catch { return new Coord(-1, 0); }
