@@ -70,7 +70,7 @@ namespace Holo.Socketservers.Mus
             catch
             {
             }
-            instance.idleTimer = new Timer(instance.onIdle, null, sendTimeoutMilliseconds, Timeout.Infinite);
+            instance.idleTimer = new Timer(instance.onIdle, null, handshakeTimeoutMilliseconds, Timeout.Infinite);
             instance.beginReceive();
         }
 
@@ -311,7 +311,7 @@ namespace Holo.Socketservers.Mus
 
             byte[] image = data.getBytes("image");
             int checksum = data.getInt("cs");
-            if (image == null || image.Length <= 0 || image.Length > 524288) return;
+            if (image == null || image.Length <= 0 || image.Length > cameraManager.maxPhotoBytes) return;
 
             int photoID = cameraManager.savePhoto(userID, image, checksum, photoText);
             if (photoID == 0)
@@ -357,7 +357,7 @@ namespace Holo.Socketservers.Mus
 
             musMessage Result = new musMessage();
             Result.Subject = "BINARYDATA";
-            Result.contentType = 10;
+            Result.contentType = musCodec.typePropList;
             Result.contentPropList = data;
             send(Result);
         }

@@ -63,15 +63,15 @@ namespace Holo.Virtual.Rooms.Pets {
 		}
 
 		internal int Hunger {
-			get { return petManager.getStatus(lastEat, 6); }
+			get { return petManager.getStatus(lastEat, petManager.maxHunger); }
 		}
 
 		internal int Thirst {
-			get { return petManager.getStatus(lastDrink, 3); }
+			get { return petManager.getStatus(lastDrink, petManager.maxThirst); }
 		}
 
 		internal int Happiness {
-			get { return petManager.getStatus(lastPlay, 6); }
+			get { return petManager.getStatus(lastPlay, petManager.maxHappiness); }
 		}
 
 		/// <summary>Unit id, name, figure, location and the trailing "c:" field.</summary>
