@@ -22,7 +22,7 @@ namespace Holo
             Value >>= 2;
             while (Value > 0)
             {
-                Characters[Length++] = (char)(0x40 + (int)(Value & 0x3f));
+                Characters[Length++] = (char)(0x40 + (Value & 0x3f));
                 Value >>= 6;
             }
             Characters[0] = (char)(0x40 + (Length << 3) + (i < 0 ? 4 : 0) + First);

@@ -36,8 +36,7 @@ namespace Ion.Storage
 				FieldInfo mapField = mapType.GetField("mapping",
 					BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
 				if (mapField == null) return;
-				object rawMap = mapField.GetValue(null);
-				IDictionary map = rawMap as IDictionary;
+				IDictionary map = mapField.GetValue(null) as IDictionary;
 				if (map == null) return;
 
 				FieldInfo lockField = mapType.GetField("lockObject",
@@ -480,7 +479,7 @@ namespace Ion.Storage
 			while (count > 0)
 			{
 				int sent = target.Send(data, offset, count, SocketFlags.None);
-				if (sent <= 0) throw new SocketException(10054);
+				if (sent <= 0) throw new SocketException((int)SocketError.ConnectionReset);
 				offset += sent;
 				count -= sent;
 			}

@@ -22,8 +22,7 @@ namespace Holo.Source.GameConnectionSystem
             // An unknown connection number gives null rather than an exception.
             if (SocketSys.Contains(connectionID))
             {
-                Socket _Socket = (Socket)SocketSys[connectionID];
-                return _Socket;
+                return (Socket)SocketSys[connectionID];
             }
             return null;
         }

@@ -122,7 +122,7 @@ namespace Holo.Virtual.Rooms.Pathfinding {
 			if (!inBounds(toX, toY) || !isWalkable(toX, toY)) return false;
 			// Example: heights 2 and 4 differ by 2, so the step is refused. Dropping by one is
 			// allowed just like climbing by one.
-			if (Math.Abs((int) heightMap[toX, toY] - heightMap[fromX, fromY]) > MAX_STEP_HEIGHT) return false;
+			if (Math.Abs(heightMap[toX, toY] - heightMap[fromX, fromY]) > MAX_STEP_HEIGHT) return false;
 
 			// a diagonal step is refused when both squares beside it are blocked.
 			if (fromX != toX && fromY != toY) {
