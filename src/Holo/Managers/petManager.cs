@@ -152,10 +152,9 @@ namespace Holo.Managers
             if (String.IsNullOrEmpty(Name)) return 2;
             if (Name.Length > maxNameLength) return 1;
 
-            string Allowed = allowedNameCharacters;
             for (int i = 0; i < Name.Length; i++)
             {
-                if (Allowed.IndexOf(Name[i]) < 0) return 3;
+                if (allowedNameCharacters.IndexOf(Name[i]) < 0) return 3;
             }
 
             //No moderator tags, no swearwords, and no pet named after its owner.
@@ -223,9 +222,9 @@ namespace Holo.Managers
             Pet.lastPlay       = Convert.ToInt32(Row["last_play"]);
             Pet.savedX         = Convert.ToInt32(Row["x"]);
             Pet.savedY         = Convert.ToInt32(Row["y"]);
-            int Height         = Convert.ToInt32(Row["z"]);
-            // Heights outside 0..7 are replaced with 2.
-            Pet.savedZ         = (Height >= 0 && Height <= 7) ? (byte)Height : (byte)2;
+            int Rotation       = Convert.ToInt32(Row["z"]);
+            // Rotations outside 0..7 are replaced with 2.
+            Pet.savedZ         = (Rotation >= 0 && Rotation <= 7) ? (byte)Rotation : (byte)2;
 
             // Checked after reading, so a bad row returns null rather than a half-valid pet.
             if (Pet.Type < 0 || Pet.Type >= typeNames.Length || Pet.Name.Length == 0 || !isHexColour(Pet.Colour)) return null;

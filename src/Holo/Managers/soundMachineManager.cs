@@ -99,7 +99,7 @@ namespace Holo.Managers
                 // An empty channel is allowed and adds nothing to the length.
                 if (Parts[i + 1].Length == 0) continue;
 
-                int SetLength = 0;
+                int channelLength = 0;
                 foreach (string Note in Parts[i + 1].Split(';'))
                 {
                     string[] Values = Note.Split(',');
@@ -111,16 +111,16 @@ namespace Holo.Managers
                     // Each note lasts 1 to maxSongSlots slots.
                     if (Value < 1 || Value > maxSongSlots) return false;
 
-                    SetLength += Value;
+                    channelLength += Value;
                     // The running total is checked after every note, so one channel never exceeds
                     // maxSongSlots. For example 100 + 60 fails on the second note.
-                    if (SetLength > maxSongSlots) return false;
+                    if (channelLength > maxSongSlots) return false;
                     // Instrument 0 is a rest and uses no set. Each set is added only once.
                     if (Instrument > 0 && Sets != null && !Sets.Contains(setOfSample(Instrument))) Sets.Add(setOfSample(Instrument));
                 }
                 // Channels play side by side, so the song lasts as long as its longest channel,
                 // not their sum.
-                if (SetLength > Length) Length = SetLength;
+                if (channelLength > Length) Length = channelLength;
             }
             return true;
         }

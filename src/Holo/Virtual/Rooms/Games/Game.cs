@@ -763,7 +763,7 @@ namespace Holo.Virtual.Rooms.Games
 
         #endregion Match flow
 
-        #region Agent loop
+        #region Game loop
 
         private void gameLoop()
         {
@@ -892,7 +892,7 @@ namespace Holo.Virtual.Rooms.Games
             }
         }
 
-        #endregion Agent loop
+        #endregion Game loop
 
         #region Round preparation
 
@@ -1628,7 +1628,7 @@ namespace Holo.Virtual.Rooms.Games
             bbColour newColour = (bbColour) Team;
 
             // The player's own colour moves the tile one state up, never beyond Sealed; a foreign
-            // colour starts it again at Clicked, or at Touched on map 5.
+            // colour starts it again at Clicked, or at Touched on map 5 when not boosted.
             if (Tile.Colour == newColour)
                 newState = (bbTileState) Math.Min((int) State + 1, (int) bbTileState.Sealed);
             else if (Boosted)
@@ -1672,7 +1672,7 @@ namespace Holo.Virtual.Rooms.Games
                 Tile.Scores.RemoveAll(delegate(bbScore Score) { return Score.teamID != newTeam; });
             }
 
-            // Sealing over a foreign colour with no other bonus stays at -1 and adds no score
+            // Sealing an uncoloured tile gets no bonus, stays at -1 and adds no score
             // entry.
             if (Points != -1)
                 Tile.Scores.Add(new bbScore(Points, (int) newColour, Player.scoringUserID));
@@ -1717,10 +1717,10 @@ namespace Holo.Virtual.Rooms.Games
         {
             List<bbTile> Found = new List<bbTile>();
             bool[,] Visited = new bool[Map.sizeX, Map.sizeY];
-            // Despite its name this is a depth-first stack; the order doesn't change which tiles
+            // This is a depth-first stack; the order doesn't change which tiles
             // are found.
-            Stack<bbTile> Queue = new Stack<bbTile>();
-            Queue.Push(Start);
+            Stack<bbTile> Pending = new Stack<bbTile>();
+            Pending.Push(Start);
             Visited[Start.X, Start.Y] = true;
 
             int[][] Directions = new int[][]
@@ -1731,9 +1731,9 @@ namespace Holo.Virtual.Rooms.Games
                 new int[] {-1, 0}
             };
 
-            while (Queue.Count > 0)
+            while (Pending.Count > 0)
             {
-                bbTile Tile = Queue.Pop();
+                bbTile Tile = Pending.Pop();
                 foreach (int[] Direction in Directions)
                 {
                     bbTile Next = tileAt(Tile.X + Direction[0], Tile.Y + Direction[1]);
@@ -1749,7 +1749,7 @@ namespace Holo.Virtual.Rooms.Games
                         continue; // the enclosing wall itself
 
                     Visited[Next.X, Next.Y] = true;
-                    Queue.Push(Next);
+                    Pending.Push(Next);
                 }
 
                 Found.Add(Tile);

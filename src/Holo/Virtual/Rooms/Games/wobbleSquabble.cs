@@ -232,8 +232,8 @@ namespace Holo.Virtual.Rooms.Games
         internal bool walkTo(virtualRoomUser roomUser, ref int goalX, ref int goalY)
         {
             var Target = Room.getTrigger(goalX, goalY);
-            bool targetOnBeam = Target != null && Target.Object == "ws_join";
-            bool targetIsQueue = onBeam(goalX, goalY);
+            bool targetIsJoin = Target != null && Target.Object == "ws_join";
+            bool targetOnBeam = onBeam(goalX, goalY);
 
             if (isBeamSquare(Room.getTrigger(roomUser.X, roomUser.Y)))
             {
@@ -243,12 +243,12 @@ namespace Holo.Virtual.Rooms.Games
                 // Walking off onto a joining tile or onto the span between the start tiles is
                 // refused. Any other square is accepted only if the room turns the walk into a
                 // jump.
-                if (targetOnBeam || targetIsQueue || !Room.wobbleSquabbleJump(roomUser, goalX, goalY))
+                if (targetIsJoin || targetOnBeam || !Room.wobbleSquabbleJump(roomUser, goalX, goalY))
                     return false;
                 return true;
             }
 
-            if (!targetOnBeam && !targetIsQueue)
+            if (!targetIsJoin && !targetOnBeam)
                 return true;
 
             // Only swimmers may approach the beam. Anyone else gets the how-to-play text and does
@@ -259,7 +259,7 @@ namespace Holo.Virtual.Rooms.Games
                 return false;
             }
 
-            if (!targetOnBeam)
+            if (!targetIsJoin)
             {
                 int bestTile = -1;
                 for (int i = 0; i < joinX.Length; i++)
@@ -502,7 +502,7 @@ namespace Holo.Virtual.Rooms.Games
         }
         #endregion
 
-        #region Rope jumps
+        #region Jumping off
 
         /// <summary>
         /// Handles a user who stands on the beam without playing and walks off it: he jumps
@@ -522,10 +522,10 @@ namespace Holo.Virtual.Rooms.Games
 
             // When both start tiles share X, the beam runs along Y, so the water squares beside it
             // differ in X and the lean is taken from goalX.
-            bool horizontal = placeX[0] == placeX[1];
+            bool beamAlongY = placeX[0] == placeX[1];
 
             int splashX, splashY;
-            if (!waterSquare(roomUser, horizontal ? goalX - roomUser.X : goalY - roomUser.Y, out splashX, out splashY))
+            if (!waterSquare(roomUser, beamAlongY ? goalX - roomUser.X : goalY - roomUser.Y, out splashX, out splashY))
                 return false;
 
             throwInWater(roomUser, splashX, splashY);
@@ -540,14 +540,14 @@ namespace Holo.Virtual.Rooms.Games
         {
             // A lean of 0 counts as the positive side.
             int Direction = Leaning < 0 ? -1 : 1;
-            bool horizontal = placeX[0] == placeX[1];
-            X = roomUser.X + (horizontal ? Direction : 0);
-            Y = roomUser.Y + (horizontal ? 0 : Direction);
+            bool beamAlongY = placeX[0] == placeX[1];
+            X = roomUser.X + (beamAlongY ? Direction : 0);
+            Y = roomUser.Y + (beamAlongY ? 0 : Direction);
             if (!Room.unitOnSquare(X, Y))
                 return true;
 
-            X = roomUser.X - (horizontal ? Direction : 0);
-            Y = roomUser.Y - (horizontal ? 0 : Direction);
+            X = roomUser.X - (beamAlongY ? Direction : 0);
+            Y = roomUser.Y - (beamAlongY ? 0 : Direction);
             return !Room.unitOnSquare(X, Y);
         }
         #endregion
@@ -567,10 +567,9 @@ namespace Holo.Virtual.Rooms.Games
             roomUser.statusManager.addStatus("swim", "");
             Room.placeUser(roomUser, X, Y);
 
-            // Convert.ToChar(hitStep) gives character 13, the same carriage return that ends each
-            // status line.
+            // Character 13, the carriage return that ends each status line.
             lock (wsLock)
-                queueSend(null, "@b" + roomUser.statusString + Convert.ToChar(hitStep));
+                queueSend(null, "@b" + roomUser.statusString + Convert.ToChar(13));
         }
         #endregion
 
@@ -684,7 +683,7 @@ namespace Holo.Virtual.Rooms.Games
             // Push range is at most 2 positions apart, e.g. positions 1 and 3. A push moves the
             // other's balance by 13 to 22; a missed push moves the pusher's own balance by 10 to
             // 19 in the same direction.
-            bool sameSpot = Math.Abs(Player.Position - Other.Position) <= 2;
+            bool inReach = Math.Abs(Player.Position - Other.Position) <= hitDistance;
 
             switch (Player.Move)
             {
@@ -698,7 +697,7 @@ namespace Holo.Virtual.Rooms.Games
                     break;
 
                 case 'W':
-                    if (sameSpot)
+                    if (inReach)
                     {
                         Other.Hit = true;
                         Other.Balance += hitStep + Random.Next(missStep);
@@ -708,7 +707,7 @@ namespace Holo.Virtual.Rooms.Games
                     break;
 
                 case 'E':
-                    if (sameSpot)
+                    if (inReach)
                     {
                         Other.Hit = true;
                         Other.Balance -= hitStep + Random.Next(missStep);
@@ -757,10 +756,10 @@ namespace Holo.Virtual.Rooms.Games
         static string statusLine(wsPlayer Player)
         {
             // Example: position 2, balance -40, move A, not hit gives "2\t-40\tA\t\t\r".
-            return Player.Position + "" + Convert.ToChar(9) + "" +
-                Player.Balance + "" + Convert.ToChar(9) +
-                Player.Move + "" + Convert.ToChar(9) +
-                (Player.Hit ? "h" : "") + "" + Convert.ToChar(9) +
+            return Player.Position + "" + Convert.ToChar(9) +
+                Player.Balance + Convert.ToChar(9) +
+                Player.Move + Convert.ToChar(9) +
+                (Player.Hit ? "h" : "") + Convert.ToChar(9) +
                 Convert.ToChar(13);
         }
 
@@ -861,7 +860,6 @@ namespace Holo.Virtual.Rooms.Games
         internal void userLeft(virtualRoomUser roomUser)
         {
             bool sendPackets = false;
-            bool cleanUp = false;
             bool startsCleanUp = false;
 
             lock (wsLock)

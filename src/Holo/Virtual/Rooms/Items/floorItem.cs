@@ -19,8 +19,8 @@ namespace Holo.Virtual.Rooms.Items
             this.templateID = tID;
             this.X = X;
             this.Y = Y;
-            // Convert.ToByte throws OverflowException when Z is outside 0 to 255, so the height
-            // level must fit in a byte.
+            // Convert.ToByte throws OverflowException when Z is outside 0 to 255, so the rotation
+            // must fit in a byte.
             this.Z = Convert.ToByte(Z);
             this.H = H;
             this.Var = Var;

@@ -26,33 +26,33 @@ namespace Holo.Virtual.Rooms.Pathfinding {
 			return Rot;
 		}
 
-		public static byte headRotation(byte headRot, int X, int Y, int toX, int toY) {
+		public static byte headRotation(byte bodyRot, int X, int Y, int toX, int toY) {
 			// Only body rotations 0, 2, 4 and 6 are handled. Checks run in order and the first
-			// match wins, so headRot 2 with equal X and a larger toY gives 3. Every other
+			// match wins, so bodyRot 2 with equal X and a larger toY gives 3. Every other
 			// combination returns 10.
-			if (headRot == 2 && X <= toX && Y < toY)
+			if (bodyRot == 2 && X <= toX && Y < toY)
 				return 3;
-			if (headRot == 2 && X <= toX && Y > toY)
+			if (bodyRot == 2 && X <= toX && Y > toY)
 				return 1;
-			if (headRot == 2 && X < toX && Y == toY)
+			if (bodyRot == 2 && X < toX && Y == toY)
 				return 2;
-			if (headRot == 4 && X > toX && Y <= toY)
+			if (bodyRot == 4 && X > toX && Y <= toY)
 				return 5;
-			if (headRot == 4 && X < toX && Y <= toY)
+			if (bodyRot == 4 && X < toX && Y <= toY)
 				return 3;
-			if (headRot == 4 && X == toX && Y < toY)
+			if (bodyRot == 4 && X == toX && Y < toY)
 				return 4;
-			if (headRot == 6 && X >= toX && Y > toY)
+			if (bodyRot == 6 && X >= toX && Y > toY)
 				return 7;
-			if (headRot == 6 && X >= toX && Y < toY)
+			if (bodyRot == 6 && X >= toX && Y < toY)
 				return 5;
-			if (headRot == 6 && X > toX && Y == toY)
+			if (bodyRot == 6 && X > toX && Y == toY)
 				return 6;
-			if(headRot == 0 && X > toX && Y >= toY)
+			if(bodyRot == 0 && X > toX && Y >= toY)
 				return 7;
-			if(headRot == 0 && X < toX && Y >= toY)
+			if(bodyRot == 0 && X < toX && Y >= toY)
 				return 1;
-			if(headRot == 0 && X == toX && Y > toY)
+			if(bodyRot == 0 && X == toX && Y > toY)
 				return 0;
 			else
 				return 10;
